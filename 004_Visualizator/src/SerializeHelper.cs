@@ -1,0 +1,39 @@
+using System;
+using System.Windows.Media;
+using System.Globalization;
+
+namespace Visualizator
+{
+    class SerializeHelper
+    {
+        public static String SerializeColor(Color color)
+        {
+            // Alpha is written only when not fully opaque, giving #AARRGGBB; opaque colours give
+            // #RRGGBB.
+            if (color.A != 255)
+                return String.Format("#{0:X2}{1:X2}{2:X2}{3:X2}", color.A, color.R, color.G, color.B);
+            return String.Format("#{0:X2}{1:X2}{2:X2}", color.R, color.G, color.B);
+        }
+
+        public static Color DeserializeColor(String color)
+        {
+            var result = new Color();
+            // Input without a leading '#' yields an all-zero colour; an empty string throws on the
+            // index.
+            if (color[0] == '#')
+            {
+                var colorData = UInt32.Parse(color.Substring(1), NumberStyles.HexNumber);
+                result.B = (byte)colorData;
+                colorData >>= 8;
+                result.G = (byte)colorData;
+                colorData >>= 8;
+                result.R = (byte)colorData;
+                colorData >>= 8;
+                // Only strings longer than 7 characters carry alpha, so "#RRGGBB" is always
+                // opaque.
+                result.A = color.Length > 7 ? (byte)colorData:(byte)255;
+            }
+            return result;
+        }
+    }
+}
