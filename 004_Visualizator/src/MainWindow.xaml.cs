@@ -1147,7 +1147,7 @@ namespace Visualizator
 					spControls.Children.Add(titleControl);
 					break;
 				case TitlePositionEnum.Right:
-				case TitlePositionEnum.InLeftmost:
+				case TitlePositionEnum.InsideLeft:
 					// An element can have only one visual parent, so it is detached from the panel
 					// built on an earlier selection before it is re-wrapped.
 					var parent = uiControl.Control.Parent as StackPanel;
@@ -1156,8 +1156,9 @@ namespace Visualizator
 					var stackpanel = new StackPanel {Orientation = Orientation.Horizontal};
 					uiControl.Control.VerticalAlignment = System.Windows.VerticalAlignment.Center;
 					stackpanel.Children.Add(uiControl.Control);
-					// InLeftmost puts the title before the control, while Right puts it after.
-					stackpanel.Children.Insert(uiControl.TitlePosition == TitlePositionEnum.InLeftmost ? 0 : 1, titleControl);
+					// InsideLeft controls show the title as their own caption; Right puts a label after the control.
+					if (uiControl.TitlePosition == TitlePositionEnum.Right)
+						stackpanel.Children.Add(titleControl);
 					spControls.Children.Add(stackpanel);
 					break;
 			}
