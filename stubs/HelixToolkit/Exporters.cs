@@ -1,0 +1,269 @@
+// Stand-in for HelixToolkit's exporters: walks a Viewport3D's meshes (with every transform applied) and writes OBJ, XAML, X3D or Kerkythea files.
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Windows.Controls;
+using System.Windows.Markup;
+using System.Windows.Media;
+using System.Windows.Media.Media3D;
+using System.Xml;
+
+namespace HelixToolkit
+{
+    public interface IExporter
+    {
+        void Export(Viewport3D viewport);
+        void Close();
+    }
+
+    public static class Media3DExtensions
+    {
+        public static Vector3D ToVector3D(this Point3D point)
+        {
+            return new Vector3D(point.X, point.Y, point.Z);
+        }
+
+        public static Point3D ToPoint3D(this Vector3D vector)
+        {
+            return new Point3D(vector.X, vector.Y, vector.Z);
+        }
+    }
+
+    /// <summary>
+    /// Walks the visuals and calls ExportMesh for each GeometryModel3D with a MeshGeometry3D.
+    /// </summary>
+    public abstract class MeshExporter : IExporter
+    {
+        protected static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
+        protected readonly TextWriter Writer;
+        protected int MeshCount;
+
+        protected MeshExporter(string path)
+        {
+            Writer = new StreamWriter(path);
+        }
+
+        public void Export(Viewport3D viewport)
+        {
+            foreach (var visual in viewport.Children)
+                ExportVisual(visual, Matrix3D.Identity);
+        }
+
+        public virtual void Close()
+        {
+            Writer.Close();
+        }
+
+        private void ExportVisual(Visual3D visual, Matrix3D parent)
+        {
+            var modelVisual = visual as ModelVisual3D;
+            if (modelVisual == null) return;
+            var matrix = Combine(modelVisual.Transform, parent);
+            if (modelVisual.Content != null)
+                ExportModel(modelVisual.Content, matrix);
+            foreach (var child in modelVisual.Children)
+                ExportVisual(child, matrix);
+        }
+
+        private void ExportModel(Model3D model, Matrix3D parent)
+        {
+            var matrix = Combine(model.Transform, parent);
+            var group = model as Model3DGroup;
+            if (group != null)
+                foreach (var child in group.Children)
+                    ExportModel(child, matrix);
+            var geometryModel = model as GeometryModel3D;
+            var mesh = geometryModel == null ? null : geometryModel.Geometry as MeshGeometry3D;
+            if (mesh == null || mesh.Positions.Count == 0) return;
+            var points = mesh.Positions.Select(matrix.Transform).ToList();
+            var indices = mesh.TriangleIndices.Count > 0 ? mesh.TriangleIndices.ToList() : Enumerable.Range(0, points.Count - points.Count % 3).ToList();
+            MeshCount++;
+            ExportMesh(geometryModel, matrix, points, indices, ColorOf(geometryModel.Material));
+        }
+
+        private static Matrix3D Combine(Transform3D transform, Matrix3D parent)
+        {
+            return transform == null ? parent : transform.Value * parent;
+        }
+
+        private static Color ColorOf(Material material)
+        {
+            var group = material as MaterialGroup;
+            if (group != null)
+                return group.Children.Select(ColorOf).FirstOrDefault();
+            var diffuse = material as DiffuseMaterial;
+            var brush = diffuse == null ? null : diffuse.Brush as SolidColorBrush;
+            return brush == null ? Colors.Gray : brush.Color;
+        }
+
+        protected static string Format(Point3D p)
+        {
+            return string.Format(Invariant, "{0} {1} {2}", p.X, p.Y, p.Z);
+        }
+
+        protected static string Format(Color c)
+        {
+            return string.Format(Invariant, "{0:0.###} {1:0.###} {2:0.###}", c.R / 255.0, c.G / 255.0, c.B / 255.0);
+        }
+
+        protected abstract void ExportMesh(GeometryModel3D model, Matrix3D matrix, List<Point3D> points, List<int> indices, Color color);
+    }
+
+    /// <summary>Wavefront OBJ: a group a mesh, v and 1-based f lines.</summary>
+    public class ObjExporter : MeshExporter
+    {
+        private int _vertexOffset;
+
+        public ObjExporter(string path) : base(path)
+        {
+        }
+
+        protected override void ExportMesh(GeometryModel3D model, Matrix3D matrix, List<Point3D> points, List<int> indices, Color color)
+        {
+            Writer.WriteLine("g mesh{0}", MeshCount);
+            foreach (var p in points)
+                Writer.WriteLine("v " + Format(p));
+            for (int i = 0; i + 2 < indices.Count; i += 3)
+                Writer.WriteLine("f {0} {1} {2}", indices[i] + 1 + _vertexOffset, indices[i + 1] + 1 + _vertexOffset, indices[i + 2] + 1 + _vertexOffset);
+            _vertexOffset += points.Count;
+        }
+    }
+
+    /// <summary>XAML: the viewport's models, each with its world transform, in one Model3DGroup.</summary>
+    public class XamlExporter : MeshExporter
+    {
+        private readonly Model3DGroup _group = new Model3DGroup();
+
+        public XamlExporter(string path) : base(path)
+        {
+        }
+
+        protected override void ExportMesh(GeometryModel3D model, Matrix3D matrix, List<Point3D> points, List<int> indices, Color color)
+        {
+            var copy = model.Clone();
+            copy.Transform = new MatrixTransform3D(matrix);
+            _group.Children.Add(copy);
+        }
+
+        public override void Close()
+        {
+            Writer.Write(XamlWriter.Save(_group));
+            base.Close();
+        }
+    }
+
+    /// <summary>Base of the XML formats: an XmlWriter over the file.</summary>
+    public abstract class XmlMeshExporter : MeshExporter
+    {
+        protected readonly XmlWriter Xml;
+
+        protected XmlMeshExporter(string path) : base(path)
+        {
+            Xml = XmlWriter.Create(Writer, new XmlWriterSettings { Indent = true });
+        }
+
+        public override void Close()
+        {
+            Xml.WriteEndDocument();
+            Xml.Close();
+            base.Close();
+        }
+    }
+
+    /// <summary>X3D: an IndexedFaceSet a mesh.</summary>
+    public class X3DExporter : XmlMeshExporter
+    {
+        public X3DExporter(string path) : base(path)
+        {
+            Xml.WriteStartElement("X3D");
+            Xml.WriteAttributeString("version", "3.1");
+            Xml.WriteStartElement("Scene");
+        }
+
+        protected override void ExportMesh(GeometryModel3D model, Matrix3D matrix, List<Point3D> points, List<int> indices, Color color)
+        {
+            Xml.WriteStartElement("Shape");
+            Xml.WriteStartElement("Appearance");
+            Xml.WriteStartElement("Material");
+            Xml.WriteAttributeString("diffuseColor", Format(color));
+            Xml.WriteEndElement();
+            Xml.WriteEndElement();
+            Xml.WriteStartElement("IndexedFaceSet");
+            var faces = new List<string>();
+            for (int i = 0; i + 2 < indices.Count; i += 3)
+                faces.Add(string.Format("{0} {1} {2} -1", indices[i], indices[i + 1], indices[i + 2]));
+            Xml.WriteAttributeString("coordIndex", string.Join(" ", faces));
+            Xml.WriteStartElement("Coordinate");
+            Xml.WriteAttributeString("point", string.Join(", ", points.Select(Format)));
+            Xml.WriteEndElement();
+            Xml.WriteEndElement();
+            Xml.WriteEndElement();
+        }
+    }
+
+    /// <summary>Kerkythea XML scene: a model with a triangular mesh a mesh.</summary>
+    public class KerkytheaExporter : XmlMeshExporter
+    {
+        public KerkytheaExporter(string path) : base(path)
+        {
+            Xml.WriteStartElement("Root");
+            Xml.WriteAttributeString("Label", "Kernel");
+            Xml.WriteAttributeString("Name", "");
+            Xml.WriteAttributeString("Type", "Kernel");
+            Xml.WriteStartElement("Object");
+            Xml.WriteAttributeString("Identifier", "./Scenes/Default Scene");
+            Xml.WriteAttributeString("Label", "Default Scene");
+            Xml.WriteAttributeString("Name", "");
+            Xml.WriteAttributeString("Type", "Scene");
+        }
+
+        protected override void ExportMesh(GeometryModel3D model, Matrix3D matrix, List<Point3D> points, List<int> indices, Color color)
+        {
+            Xml.WriteStartElement("Object");
+            Xml.WriteAttributeString("Identifier", "./Models/Model #" + MeshCount);
+            Xml.WriteAttributeString("Label", "Default Model");
+            Xml.WriteAttributeString("Name", "Model " + MeshCount);
+            Xml.WriteAttributeString("Type", "Model");
+            Parameter("Diffuse", "RGB", Format(color));
+            Xml.WriteStartElement("Object");
+            Xml.WriteAttributeString("Identifier", "Triangular Mesh #1");
+            Xml.WriteAttributeString("Label", "Triangular Mesh");
+            Xml.WriteAttributeString("Name", "");
+            Xml.WriteAttributeString("Type", "Surface");
+            Xml.WriteStartElement("Parameter");
+            Xml.WriteAttributeString("Name", "Vertex List");
+            Xml.WriteAttributeString("Type", "Point3D List");
+            Xml.WriteAttributeString("Value", points.Count.ToString(Invariant));
+            foreach (var p in points)
+            {
+                Xml.WriteStartElement("P");
+                Xml.WriteAttributeString("xyz", Format(p));
+                Xml.WriteEndElement();
+            }
+            Xml.WriteEndElement();
+            Xml.WriteStartElement("Parameter");
+            Xml.WriteAttributeString("Name", "Index List");
+            Xml.WriteAttributeString("Type", "Triangle Index List");
+            Xml.WriteAttributeString("Value", (indices.Count / 3).ToString(Invariant));
+            for (int i = 0; i + 2 < indices.Count; i += 3)
+            {
+                Xml.WriteStartElement("F");
+                Xml.WriteAttributeString("ijk", string.Format("{0} {1} {2}", indices[i], indices[i + 1], indices[i + 2]));
+                Xml.WriteEndElement();
+            }
+            Xml.WriteEndElement();
+            Xml.WriteEndElement();
+            Xml.WriteEndElement();
+        }
+
+        private void Parameter(string name, string type, string value)
+        {
+            Xml.WriteStartElement("Parameter");
+            Xml.WriteAttributeString("Name", name);
+            Xml.WriteAttributeString("Type", type);
+            Xml.WriteAttributeString("Value", value);
+            Xml.WriteEndElement();
+        }
+    }
+}
