@@ -28,7 +28,7 @@ namespace Contracts
         UIControl GetControl(string propertyName);
         Type GetPropertyType(string propertyName);
 
-        void Refresh();
+        void Refresh(bool finalize_geometry_construction = true);
         /// <summary>
         /// Returns whether a refresh took place.
         /// </summary>

@@ -177,7 +177,7 @@ namespace Contracts
         /// Загружает данные из файла, сами разбираются, что это за файл
         /// </summary>
         /// <param name="filepath"></param>
-        bool LoadData(string filepath,bool allow_interactive = false);
+        bool LoadData(string filepath,bool allow_interactive = false, string source_type = "unknown");
 
         /// <summary>
         /// Обновляет все помеченные устаревшими модели, возвращает количество обновлённых моделей

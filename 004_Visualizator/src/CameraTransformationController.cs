@@ -22,7 +22,7 @@ namespace Visualizator
             if (!cameraWithMetaData.MoveInParallelPlaneEnabled && (direction == MoveDirection.Left || direction == MoveDirection.Right))
                 return;
 
-            if (!cameraWithMetaData.MoveInPerpendicularPlaneEnabled && (direction == MoveDirection.Front || direction == MoveDirection.Back))
+            if (!cameraWithMetaData.MoveInPerpendicularPlaneEnabled && (direction == MoveDirection.Forward || direction == MoveDirection.Backward))
                 return;
 
             var camera = cameraWithMetaData.Camera;
@@ -36,7 +36,7 @@ namespace Visualizator
 
             switch (direction)
             {
-                case MoveDirection.Back:
+                case MoveDirection.Backward:
                     {
                         // Normalizing first makes the step length equal to distance whatever the
                         // length of LookDirection; a look vector of (0,0,-5) with distance 2 moves
@@ -45,7 +45,7 @@ namespace Visualizator
                         moveVector = -directionVector;
                     }
                     break;
-                case MoveDirection.Front:
+                case MoveDirection.Forward:
                     {
                         directionVector.Normalize();
                         moveVector = directionVector;
@@ -114,7 +114,7 @@ namespace Visualizator
                 case RotateDirection.Left:
                     {
                         // Left and Right turn about the up axis, Down and Up roll about the look
-                        // axis, Forward and Backward tip about the right axis; the sign of the
+                        // axis, TiltLeft and TiltRight tip about the right axis; the sign of the
                         // angle picks the way round.
                         rotateTransf = new RotateTransform3D(new AxisAngleRotation3D(upDirection, -angle), prevPosition);
                     }
@@ -138,13 +138,13 @@ namespace Visualizator
                     }
                     break;
 
-                case RotateDirection.Forward:
+                case RotateDirection.TiltLeft:
                     {
                         rotateTransf = new RotateTransform3D(new AxisAngleRotation3D(rightVec, angle), prevPosition);
                     }
                     break;
 
-                case RotateDirection.Backward:
+                case RotateDirection.TiltRight:
                     {
                         rotateTransf = new RotateTransform3D(new AxisAngleRotation3D(rightVec, -angle), prevPosition);
                     }

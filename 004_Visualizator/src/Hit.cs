@@ -30,7 +30,7 @@ namespace Visualizator
                        
             // Overwrite keeps at most one Hit model in storage, so a new Hit replaces the previous
             // marker.
-            Model = Storage.Instance.AddModel(HIT, null, true, null, AddModeIfExists.Overwrite);
+            Model = Storage.Instance.AddModel(HIT, null, true, null, AddModeIfExists.Replace);
             Model.AddTriangleSeparate(p1, p2, p3);
             Model.ColorStr = "red";
             Model.BackColorStr = "red";

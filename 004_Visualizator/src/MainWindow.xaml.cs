@@ -549,7 +549,7 @@ namespace Visualizator
 				ListType listType = TheStorage.GetListType(o);
 				switch (listType)
 				{
-					case ListType.ModelTree:
+					case ListType.Models:
 						// A reset of the model tree removes every model visual but keeps the two
 						// light containers.
 						var viewports3D = new List<Visual3D>(rootVisual.Children.OfType<ModelVisual3D>().Except(new List<Visual3D>{lights, modifiedLight}));

@@ -4,13 +4,13 @@ namespace Visualizator
     /// Maps between controller mouse actions and config mouse actions; the two methods are meant to
     /// be inverses for every mapped pair.
     /// </summary>
-    internal class MouseActionHelper
+    internal static class MouseActionHelper
     {
         /// <summary>
         /// Light controllers support only Rotate and the two Move actions; Zoom and HitScene map to
         /// None for them, and any other controller type always gives None.
         /// </summary>
-        public static Config.MouseAction TransformationControllerToConfig(TransformationController.MouseAction action,
+        public static Config.MouseAction TransformationControllerToConfig(this TransformationController.MouseAction action,
                                                                               TransformationController.Type controllerType)
         {
             if (controllerType == TransformationController.Type.Scene)
@@ -60,7 +60,7 @@ namespace Visualizator
         /// The light actions are tested first because Rotate, MovePerpendicular and MoveParallel
         /// are also scene actions; only the config value decides which controller type is used.
         /// </summary>
-        public static TransformationController.MouseAction ConfigToTransformationController(Config.MouseAction mouseAction,
+        public static TransformationController.MouseAction ConfigToTransformationController(this Config.MouseAction mouseAction,
                                                                                            out TransformationController.Type
                                                                                                controllerType)
         {

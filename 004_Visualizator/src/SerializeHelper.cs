@@ -1,6 +1,8 @@
 using System;
 using System.Windows.Media;
 using System.Globalization;
+using System.IO;
+using System.Runtime.Serialization.Formatters.Binary;
 
 namespace Visualizator
 {
@@ -34,6 +36,47 @@ namespace Visualizator
                 result.A = color.Length > 7 ? (byte)colorData:(byte)255;
             }
             return result;
+        }
+    }
+
+    /// <summary>
+    /// Deep copies of serializable values.
+    /// </summary>
+    public static class ObjectCopier
+    {
+        /// <summary>
+        /// Throws when the value is not serializable.
+        /// </summary>
+        public static T Clone<T>(T source)
+        {
+            if (ReferenceEquals(source, null))
+                return source;
+            var formatter = new BinaryFormatter();
+            using (var stream = new MemoryStream())
+            {
+                formatter.Serialize(stream, source);
+                stream.Position = 0;
+                return (T)formatter.Deserialize(stream);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A Color that BinaryFormatter can store (System.Windows.Media.Color is not serializable).
+    /// </summary>
+    [Serializable]
+    public struct SerializableColor
+    {
+        public byte A, R, G, B;
+
+        public static explicit operator SerializableColor(Color color)
+        {
+            return new SerializableColor { A = color.A, R = color.R, G = color.G, B = color.B };
+        }
+
+        public static explicit operator Color(SerializableColor color)
+        {
+            return Color.FromArgb(color.A, color.R, color.G, color.B);
         }
     }
 }

@@ -246,7 +246,7 @@ namespace Visualizator
         /// <param name="name">Имя</param>
         /// <param name="parent">Родитель(есть по умолчанию)</param>
         /// <returns></returns>
-        public Contracts.IModelGroup AddModelGroup(string name, Contracts.IModelGroup parent = null, Contracts.AddModeIfExists mode = AddModeIfExists.ADD_MODE_REMOVE)
+        public Contracts.IModelGroup AddModelGroup(string name, Contracts.IModelGroup parent = null, Contracts.AddModeIfExists mode = AddModeIfExists.Replace)
         {
             var groups = GetModelGroupByName(name, parent);
             if (groups.Count > 0)
@@ -254,12 +254,12 @@ namespace Visualizator
                 var result = groups.First();
                 switch (mode)
                 {
-                    case AddModeIfExists.ADD_MODE_REMOVE:
+                    case AddModeIfExists.Replace:
                         result.Parent = null;
                         break;
-                    case AddModeIfExists.ADD_MODE_ERROR:
+                    case AddModeIfExists.ThrowException:
                         throw new ElementExistException();
-                    case AddModeIfExists.ADD_MODE_SKIP:
+                    case AddModeIfExists.ReturnOld:
                         return result;
                 }
             }
@@ -274,7 +274,7 @@ namespace Visualizator
             return modelGroup;
         }
 
-        public Contracts.IModelGroup AddGroup(string name, Contracts.IModelGroup parent = null, Contracts.AddModeIfExists mode = AddModeIfExists.ADD_MODE_REMOVE)
+        public Contracts.IModelGroup AddGroup(string name, Contracts.IModelGroup parent = null, Contracts.AddModeIfExists mode = AddModeIfExists.Replace)
         {
             return AddModelGroup(name, parent, mode);
         }
@@ -307,22 +307,22 @@ namespace Visualizator
         /// <param name="name">Системное имя</param>
         /// <param name="title">Имя, отображающееся в окне</param>
         /// <param name="visible">Видимость(вопрос только кэшированных)</param>
-        public Contracts.IModel3DWithMetaData AddModel(string name, string title = null, bool visible = true, Contracts.IModelGroup group = null, Contracts.AddModeIfExists mode = Contracts.AddModeIfExists.ADD_MODE_RELOAD)
+        public Contracts.IModel3DWithMetaData AddModel(string name, string title = null, bool visible = true, Contracts.IModelGroup group = null, Contracts.AddModeIfExists mode = Contracts.AddModeIfExists.ReturnOldCleared)
         {
             var model = GetModelByName(name);
             if (model != null)
             {
                 switch (mode)
                 {
-                    case Contracts.AddModeIfExists.ADD_MODE_REMOVE:
+                    case Contracts.AddModeIfExists.Replace:
                         RemoveModelByName(name);
                         break;
-                    case Contracts.AddModeIfExists.ADD_MODE_ERROR:
+                    case Contracts.AddModeIfExists.ThrowException:
                         throw new ElementExistException();
-                    case Contracts.AddModeIfExists.ADD_MODE_SKIP:
+                    case Contracts.AddModeIfExists.ReturnOld:
                         return model;
-                    case Contracts.AddModeIfExists.ADD_MODE_RELOAD:
-                        model.Reset(resetGeometry: true, resetTitle: true);
+                    case Contracts.AddModeIfExists.ReturnOldCleared:
+                        model.Reset(geometry: true, ui_elements: true);
                         return model;
                 }
             }
@@ -348,7 +348,7 @@ namespace Visualizator
         /// <summary>
         /// Добавление точечного источника
         /// </summary>
-        public ILightWithMetaData AddPointLight(string name, Point3D position, string title = null, bool visible = true, AddModeIfExists mode = AddModeIfExists.ADD_MODE_REMOVE)
+        public ILightWithMetaData AddPointLight(string name, Point3D position, string title = null, bool visible = true, AddModeIfExists mode = AddModeIfExists.Replace)
         {
             var result = ProcessAddLightMode(name, mode);
             if (result != null) return result;
@@ -380,12 +380,12 @@ namespace Visualizator
             {
                 switch (mode)
                 {
-                    case AddModeIfExists.ADD_MODE_REMOVE:
+                    case AddModeIfExists.Replace:
                         RemoveLightByName(name);
                         break;
-                    case AddModeIfExists.ADD_MODE_ERROR:
+                    case AddModeIfExists.ThrowException:
                         throw new ElementExistException();
-                    case AddModeIfExists.ADD_MODE_SKIP:
+                    case AddModeIfExists.ReturnOld:
                         return result;
                 }
             }
@@ -423,7 +423,7 @@ namespace Visualizator
         /// Добавление перспективной камеры
         /// </summary>
         public ICameraWithMetaData AddPerspectiveCamera(string name, Point3D position, Vector3D look, Vector3D up, double fieldOfView,
-            string title = null, AddModeIfExists mode = AddModeIfExists.ADD_MODE_REMOVE, bool rotationEnabled = true, bool zoomEnabled = true,
+            string title = null, AddModeIfExists mode = AddModeIfExists.Replace, bool rotationEnabled = true, bool zoomEnabled = true,
             bool moveInPerpendicularPlaneEnabled = true, bool moveInParallelPlaneEnabled = true)
         {
             var result = GetCameraByName(name);
@@ -431,12 +431,12 @@ namespace Visualizator
             {
                 switch (mode)
                 {
-                    case AddModeIfExists.ADD_MODE_REMOVE:
+                    case AddModeIfExists.Replace:
                         RemoveCameraByName(name);
                         break;
-                    case AddModeIfExists.ADD_MODE_ERROR:
+                    case AddModeIfExists.ThrowException:
                         throw new ElementExistException();
-                    case AddModeIfExists.ADD_MODE_SKIP:
+                    case AddModeIfExists.ReturnOld:
                         return result;
                 }
             }
@@ -472,7 +472,7 @@ namespace Visualizator
         /// <summary>
         /// Добавление ортографической камеры
         /// </summary>
-        public ICameraWithMetaData AddOrthographicCamera(string name, Point3D position, Vector3D look, Vector3D up, double width, string title = null, AddModeIfExists mode = AddModeIfExists.ADD_MODE_REMOVE
+        public ICameraWithMetaData AddOrthographicCamera(string name, Point3D position, Vector3D look, Vector3D up, double width, string title = null, AddModeIfExists mode = AddModeIfExists.Replace
             , bool rotationEnabled = true, bool zoomEnabled = true, bool moveInPerpendicularPlaneEnabled = true, bool moveInParallelPlaneEnabled = true)
         {
             var result = GetCameraByName(name);
@@ -480,12 +480,12 @@ namespace Visualizator
             {
                 switch (mode)
                 {
-                    case AddModeIfExists.ADD_MODE_REMOVE:
+                    case AddModeIfExists.Replace:
                         RemoveCameraByName(name);
                         break;
-                    case AddModeIfExists.ADD_MODE_ERROR:
+                    case AddModeIfExists.ThrowException:
                         throw new ElementExistException();
-                    case AddModeIfExists.ADD_MODE_SKIP:
+                    case AddModeIfExists.ReturnOld:
                         return result;
                 }
             }
@@ -902,6 +902,38 @@ namespace Visualizator
             return null;
         }
 
+        /// <summary>
+        /// Raw data by cache file name: a change to a data file gives its "file~>key" data a new name.
+        /// </summary>
+        private readonly Dictionary<string, object> _rawData = new Dictionary<string, object>();
+
+        public void AddRawData(string name, object obj)
+        {
+            _rawData[ComputeDataFileName(name)] = obj;
+            CommitRawData(name);
+        }
+
+        public object GetRawData(string name)
+        {
+            object obj;
+            return _rawData.TryGetValue(ComputeDataFileName(name), out obj) ? obj : CacheRead(name);
+        }
+
+        /// <summary>
+        /// Writes the raw data to the cache, so it comes back on the next start.
+        /// </summary>
+        public void CommitRawData(string name)
+        {
+            CacheWrite(name, _rawData[ComputeDataFileName(name)]);
+        }
+
+        public void RemoveRawData(string name)
+        {
+            var filename = ComputeDataFileName(name);
+            _rawData.Remove(filename);
+            File.Delete(filename);
+        }
+
         public Contracts.IModelTreeNode GetNodeByFullPath(string fullPath, Contracts.IModelTreeNode root = null)
         {
             var it = root ?? ModelTree;
@@ -1196,10 +1228,10 @@ namespace Visualizator
 
         public ListType GetListType(object o)
         {
-            if (o == Models) return ListType.MODEL_LIST;
-            if (o == Lights) return ListType.LIGHT_LIST;
-            if (o == Cameras) return ListType.CAMERA_LIST;
-            return ListType.OTHER;
+            if (o == Models) return ListType.Models;
+            if (o == Lights) return ListType.Lights;
+            if (o == Cameras) return ListType.Cameras;
+            return ListType.Unknown;
         }
 
         public void Zoom(double k)

@@ -1,6 +1,6 @@
 using System.Runtime.Serialization;
 using System.Windows.Media.Media3D;
-using Config;
+using MouseAction = Visualizator.Config.MouseAction;
 
 namespace Visualizator.History
 {

@@ -51,7 +51,7 @@ namespace Visualizator.Test
                 new CameraAddedHistoryItem(cameraWithMetaData), 
                 new CameraRemovedHistoryItem(cameraWithMetaData), 
                 new CameraChangedHistoryItem("old", "new"), 
-                new CameraMovedHistoryItem("Camera", w, z, Contracts.MoveDirection.Front),
+                new CameraMovedHistoryItem("Camera", w, z, Contracts.MoveDirection.Forward),
                 new CameraRotatedHistoryItem("Camera", new Vector3D(1.0, 2.0, 3.0), new Vector3D(4.0, 5.0, 6.0), new Vector3D(7.0, 8.0, 9.0), new Vector3D(10, 11, 12), Contracts.RotateDirection.Down), 
                 new FileLoadedHistoryItem(new Contracts.FileProbe("c:\\Temp\\1\\keygen.exe")), 
                 new GroupAddedHistoryItem(new ModelGroup("Name", new ModelGroup("Parent"))), 
