@@ -1,0 +1,50 @@
+using System;
+using System.ComponentModel.Composition;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Contracts;
+using Xunit;
+
+namespace Visualizator.Tests
+{
+    public class OutputFolderTests
+    {
+        /// <summary>
+        /// The program's output folder of the same configuration as this test's.
+        /// </summary>
+        public static string ProgramFolder
+        {
+            get
+            {
+                // CodeBase, not Location: the runner may run a shadow copy.
+                var testFolder = new DirectoryInfo(Path.GetDirectoryName(new Uri(typeof(OutputFolderTests).Assembly.CodeBase).LocalPath));
+                var root = testFolder.Parent.Parent.Parent.Parent.Parent.FullName;
+                return Path.Combine(root, "004_Visualizator", "bin", testFolder.Parent.Name, testFolder.Name);
+            }
+        }
+
+        [Fact]
+        public void ThePluginsFolderHoldsTheFourControlFactories()
+        {
+            // MEF itself reads every member's signature, which needs WPF: the test reads the export attributes it looks for.
+            var plugin = Assembly.LoadFrom(Path.Combine(ProgramFolder, "Plugins", "Contracts.dll"));
+            var factories = plugin.GetTypes()
+                .Where(t => t.GetCustomAttributes<ExportAttribute>().Any(a => a.ContractType == typeof(IUIControlFactory)))
+                .Select(t => t.Name).OrderBy(n => n);
+            Assert.Equal(new[] { "ButtonControlFactory", "CheckBoxControlFactory", "ColorControlFactory", "SliderControlFactory" }, factories);
+        }
+
+        [Fact]
+        public void TheCompiledResourcesAnswerEveryKeyOfStrings()
+        {
+            var strings = typeof(Motion).Assembly.GetType("Visualizator.Resources.Strings");
+            var keys = strings.GetProperties(BindingFlags.Static | BindingFlags.NonPublic).Where(p => p.PropertyType == typeof(string)).ToList();
+            Assert.Equal(148, keys.Count);
+            foreach (var key in keys)
+                Assert.False(string.IsNullOrEmpty((string)key.GetValue(null)), key.Name);
+            var propertiesOf = (string)strings.GetProperty("PropertiesOf", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+            Assert.Equal("Properties of Axes", string.Format(propertiesOf, "Axes"));
+        }
+    }
+}
