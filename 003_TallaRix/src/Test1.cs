@@ -16,10 +16,7 @@ using Math = System.Math;
 using HelixToolkit;
 using MenuItem = System.Windows.Controls.MenuItem;
 using CheckBox = System.Windows.Controls.CheckBox;
-using Point = Triangulator.Geometry.Point;
 using System.Globalization;
-using Triangulator.Geometry;
-using Triangulator;
 using MessageBox = System.Windows.Forms.MessageBox;
 
 namespace TallaRix
@@ -111,7 +108,7 @@ namespace TallaRix
                 return false;
             }
 
-            var m = _storage.GetModelByName(p.Name);
+            var m = _storage.GetModelByName(p.NameExt);
 
             // Reloading reuses the existing model: it is cleared and refilled, and because m is
             // not null the button and handlers below are not attached a second time.
@@ -125,7 +122,7 @@ namespace TallaRix
             if (m != null)
                 mm = m;
             else
-                mm = _storage.AddModel(p.NameExt, null, true, null, AddModeIfExists.MakeNewModel);
+                mm = _storage.AddModel(p.NameExt, null, true, null, AddModeIfExists.Replace);
             
             if (mm == null)
                 return false;

@@ -25,7 +25,7 @@ namespace Visualizator.Tests
         }
 
         [Fact]
-        public void ThePluginsFolderHoldsTheFourControlFactories()
+        public void ThePluginsFolderHoldsTheControlFactoriesAndTheLoader()
         {
             // MEF itself reads every member's signature, which needs WPF: the test reads the export attributes it looks for.
             var plugin = Assembly.LoadFrom(Path.Combine(ProgramFolder, "Plugins", "Contracts.dll"));
@@ -33,6 +33,8 @@ namespace Visualizator.Tests
                 .Where(t => t.GetCustomAttributes<ExportAttribute>().Any(a => a.ContractType == typeof(IUIControlFactory)))
                 .Select(t => t.Name).OrderBy(n => n);
             Assert.Equal(new[] { "ButtonControlFactory", "CheckBoxControlFactory", "ColorControlFactory", "SliderControlFactory" }, factories);
+            var loader = Assembly.LoadFrom(Path.Combine(ProgramFolder, "Plugins", "TallaRix.dll"));
+            Assert.Contains(loader.GetTypes(), t => t.GetCustomAttributes<ExportAttribute>().Any(a => a.ContractType == typeof(IFilter)));
         }
 
         [Fact]
