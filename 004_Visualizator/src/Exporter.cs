@@ -281,7 +281,9 @@ namespace Visualizator
                         // Integer percent, e.g. 512 of 2048 bytes gives 25.
                         Logger.Progress((done * 100) / total);
                     }
-                    requestStream.Write(boundarybytes, 0, boundarybytes.Length);
+                    // The line break before the boundary belongs to it, not to the file's content.
+                    byte[] partEndBytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");
+                    requestStream.Write(partEndBytes, 0, partEndBytes.Length);
                     fileStream.Close();
                 }
             }

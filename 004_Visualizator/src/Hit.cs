@@ -28,7 +28,7 @@ namespace Visualizator
                                                      (p1.Y + p2.Y + p3.Y) / 3,
                                                      (p1.Z + p2.Z + p3.Z) / 3);
                        
-            // Overwrite keeps at most one Hit model in storage, so a new Hit replaces the previous
+            // Replace keeps at most one Hit model in storage, so a new Hit replaces the previous
             // marker.
             Model = Storage.Instance.AddModel(HIT, null, true, null, AddModeIfExists.Replace);
             Model.AddTriangleSeparate(p1, p2, p3);

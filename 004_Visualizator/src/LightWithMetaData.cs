@@ -27,7 +27,6 @@ namespace Visualizator
 			_light = light;
 			Name = name;
 			Title = title??name;
-			Title = _name = name;
 			Visible = visible;
 
 			// The colour at construction becomes the base; later brightness changes scale from it,
@@ -136,7 +135,8 @@ namespace Visualizator
 				case BRIGHTNESS_PROPERTY:
 					return Brightness;
 				default:
-					return GetProperty(propertyName);
+					// The base class has no GetProperty; it sets Title and Visible, so those are read here.
+					return propertyName == TITLE_PROPERTY ? (object)Title : propertyName == VISIBLE_PROPERTY ? (object)Visible : null;
 			}
 			
 		}

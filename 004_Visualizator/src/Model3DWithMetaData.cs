@@ -543,7 +543,8 @@ namespace Visualizator
                 Opacity = info.GetDouble("mop");
             }
 
-            Refresh();
+            // The restored mesh is complete: finalizing it would rebuild it from the empty triangle table.
+            Refresh(false);
         }
 
         /// <summary>
