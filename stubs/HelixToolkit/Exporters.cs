@@ -163,6 +163,27 @@ namespace HelixToolkit
             Xml = XmlWriter.Create(Writer, new XmlWriterSettings { Indent = true });
         }
 
+        /// <summary>Starts an element with the given attribute name and value pairs.</summary>
+        protected void Start(string element, params string[] attributes)
+        {
+            Xml.WriteStartElement(element);
+            for (int i = 0; i + 1 < attributes.Length; i += 2)
+                Xml.WriteAttributeString(attributes[i], attributes[i + 1]);
+        }
+
+        /// <summary>Writes an element with attributes and no content.</summary>
+        protected void Empty(string element, params string[] attributes)
+        {
+            Start(element, attributes);
+            Xml.WriteEndElement();
+        }
+
+        protected static IEnumerable<string> Triangles(List<int> indices, string format)
+        {
+            for (int i = 0; i + 2 < indices.Count; i += 3)
+                yield return string.Format(format, indices[i], indices[i + 1], indices[i + 2]);
+        }
+
         public override void Close()
         {
             Xml.WriteEndDocument();
@@ -176,27 +197,18 @@ namespace HelixToolkit
     {
         public X3DExporter(string path) : base(path)
         {
-            Xml.WriteStartElement("X3D");
-            Xml.WriteAttributeString("version", "3.1");
-            Xml.WriteStartElement("Scene");
+            Start("X3D", "version", "3.1");
+            Start("Scene");
         }
 
         protected override void ExportMesh(GeometryModel3D model, Matrix3D matrix, List<Point3D> points, List<int> indices, Color color)
         {
-            Xml.WriteStartElement("Shape");
-            Xml.WriteStartElement("Appearance");
-            Xml.WriteStartElement("Material");
-            Xml.WriteAttributeString("diffuseColor", Format(color));
+            Start("Shape");
+            Start("Appearance");
+            Empty("Material", "diffuseColor", Format(color));
             Xml.WriteEndElement();
-            Xml.WriteEndElement();
-            Xml.WriteStartElement("IndexedFaceSet");
-            var faces = new List<string>();
-            for (int i = 0; i + 2 < indices.Count; i += 3)
-                faces.Add(string.Format("{0} {1} {2} -1", indices[i], indices[i + 1], indices[i + 2]));
-            Xml.WriteAttributeString("coordIndex", string.Join(" ", faces));
-            Xml.WriteStartElement("Coordinate");
-            Xml.WriteAttributeString("point", string.Join(", ", points.Select(Format)));
-            Xml.WriteEndElement();
+            Start("IndexedFaceSet", "coordIndex", string.Join(" ", Triangles(indices, "{0} {1} {2} -1")));
+            Empty("Coordinate", "point", string.Join(", ", points.Select(Format)));
             Xml.WriteEndElement();
             Xml.WriteEndElement();
         }
@@ -207,62 +219,25 @@ namespace HelixToolkit
     {
         public KerkytheaExporter(string path) : base(path)
         {
-            Xml.WriteStartElement("Root");
-            Xml.WriteAttributeString("Label", "Kernel");
-            Xml.WriteAttributeString("Name", "");
-            Xml.WriteAttributeString("Type", "Kernel");
-            Xml.WriteStartElement("Object");
-            Xml.WriteAttributeString("Identifier", "./Scenes/Default Scene");
-            Xml.WriteAttributeString("Label", "Default Scene");
-            Xml.WriteAttributeString("Name", "");
-            Xml.WriteAttributeString("Type", "Scene");
+            Start("Root", "Label", "Kernel", "Name", "", "Type", "Kernel");
+            Start("Object", "Identifier", "./Scenes/Default Scene", "Label", "Default Scene", "Name", "", "Type", "Scene");
         }
 
         protected override void ExportMesh(GeometryModel3D model, Matrix3D matrix, List<Point3D> points, List<int> indices, Color color)
         {
-            Xml.WriteStartElement("Object");
-            Xml.WriteAttributeString("Identifier", "./Models/Model #" + MeshCount);
-            Xml.WriteAttributeString("Label", "Default Model");
-            Xml.WriteAttributeString("Name", "Model " + MeshCount);
-            Xml.WriteAttributeString("Type", "Model");
-            Parameter("Diffuse", "RGB", Format(color));
-            Xml.WriteStartElement("Object");
-            Xml.WriteAttributeString("Identifier", "Triangular Mesh #1");
-            Xml.WriteAttributeString("Label", "Triangular Mesh");
-            Xml.WriteAttributeString("Name", "");
-            Xml.WriteAttributeString("Type", "Surface");
-            Xml.WriteStartElement("Parameter");
-            Xml.WriteAttributeString("Name", "Vertex List");
-            Xml.WriteAttributeString("Type", "Point3D List");
-            Xml.WriteAttributeString("Value", points.Count.ToString(Invariant));
+            Start("Object", "Identifier", "./Models/Model #" + MeshCount, "Label", "Default Model", "Name", "Model " + MeshCount, "Type", "Model");
+            Empty("Parameter", "Name", "Diffuse", "Type", "RGB", "Value", Format(color));
+            Start("Object", "Identifier", "Triangular Mesh #1", "Label", "Triangular Mesh", "Name", "", "Type", "Surface");
+            Start("Parameter", "Name", "Vertex List", "Type", "Point3D List", "Value", points.Count.ToString(Invariant));
             foreach (var p in points)
-            {
-                Xml.WriteStartElement("P");
-                Xml.WriteAttributeString("xyz", Format(p));
-                Xml.WriteEndElement();
-            }
+                Empty("P", "xyz", Format(p));
             Xml.WriteEndElement();
-            Xml.WriteStartElement("Parameter");
-            Xml.WriteAttributeString("Name", "Index List");
-            Xml.WriteAttributeString("Type", "Triangle Index List");
-            Xml.WriteAttributeString("Value", (indices.Count / 3).ToString(Invariant));
-            for (int i = 0; i + 2 < indices.Count; i += 3)
-            {
-                Xml.WriteStartElement("F");
-                Xml.WriteAttributeString("ijk", string.Format("{0} {1} {2}", indices[i], indices[i + 1], indices[i + 2]));
-                Xml.WriteEndElement();
-            }
+            var triangles = Triangles(indices, "{0} {1} {2}").ToList();
+            Start("Parameter", "Name", "Index List", "Type", "Triangle Index List", "Value", triangles.Count.ToString(Invariant));
+            foreach (var triangle in triangles)
+                Empty("F", "ijk", triangle);
             Xml.WriteEndElement();
             Xml.WriteEndElement();
-            Xml.WriteEndElement();
-        }
-
-        private void Parameter(string name, string type, string value)
-        {
-            Xml.WriteStartElement("Parameter");
-            Xml.WriteAttributeString("Name", name);
-            Xml.WriteAttributeString("Type", type);
-            Xml.WriteAttributeString("Value", value);
             Xml.WriteEndElement();
         }
     }
