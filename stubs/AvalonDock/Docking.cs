@@ -150,11 +150,14 @@ namespace AvalonDock
             hide.Click += (sender, e) => Hide();
             ContextMenu = new ContextMenu();
             ContextMenu.Items.Add(hide);
-            Loaded += (sender, e) =>
-            {
-                if (_pane == null) _pane = Parent as TabControl;
-                if (Manager == null) Manager = FindManager(_pane);
-            };
+            Loaded += (sender, e) => Attach();
+        }
+
+        /// <summary>Remembers the pane the layout put this content in, and its manager.</summary>
+        private void Attach()
+        {
+            if (_pane == null) _pane = Parent as TabControl;
+            if (Manager == null) Manager = FindManager(_pane);
         }
 
         private static DockingManager FindManager(FrameworkElement element)
@@ -194,6 +197,7 @@ namespace AvalonDock
         /// <summary>Puts the content back as a tab of the document pane.</summary>
         public void ShowAsDocument()
         {
+            Attach();
             Dock(Manager == null ? null : Manager.Panes.OfType<DocumentPane>().FirstOrDefault() ?? _pane);
         }
 
@@ -201,8 +205,7 @@ namespace AvalonDock
         public void ShowAsFloatingWindow(bool dockable)
         {
             if (FloatingWindow != null) Dock(_pane);
-            if (_pane == null) _pane = Parent as TabControl;
-            if (Manager == null) Manager = FindManager(_pane);
+            Attach();
             if (_pane != null) _pane.Items.Remove(this);
             var content = Content;
             Content = null;
