@@ -1,5 +1,6 @@
 // Stand-in for the publish server: on loopback, POST /update/visual?get_file_url=1 stores the multipart parts
 // ("data", the JPEG, and an optional "obj") and answers the path at which GET then serves the stored image.
+// It also stands in for the event server: GET or HEAD /push_static/<product>/<event>?... appends a line to events.log.
 using System;
 using System.IO;
 using System.Net;
@@ -66,6 +67,12 @@ namespace PublishServer
                 response.ContentType = file.EndsWith(".jpg") ? "image/jpeg" : "application/octet-stream";
                 var bytes = File.ReadAllBytes(file);
                 response.OutputStream.Write(bytes, 0, bytes.Length);
+            }
+            else if ((request.HttpMethod == "GET" || request.HttpMethod == "HEAD") && request.Url.AbsolutePath.StartsWith("/push_static/"))
+            {
+                var line = string.Format("{0:s} {1} {2}", DateTime.Now, Path.GetFileName(request.Url.AbsolutePath), request.Url.Query);
+                File.AppendAllText(Path.Combine(Path.GetDirectoryName(folder), "events.log"), line + Environment.NewLine);
+                Console.WriteLine("Event {0}", line);
             }
             else
             {

@@ -1,8 +1,11 @@
 using System;
+using System.Collections;
 using System.ComponentModel.Composition;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Resources;
+using System.Xml.Linq;
 using Contracts;
 using Xunit;
 
@@ -35,6 +38,15 @@ namespace Visualizator.Tests
             Assert.Equal(new[] { "ButtonControlFactory", "CheckBoxControlFactory", "ColorControlFactory", "SliderControlFactory" }, factories);
             var loader = Assembly.LoadFrom(Path.Combine(ProgramFolder, "Plugins", "TallaRix.dll"));
             Assert.Contains(loader.GetTypes(), t => t.GetCustomAttributes<ExportAttribute>().Any(a => a.ContractType == typeof(IFilter)));
+        }
+
+        [Fact]
+        public void TheStartupUriNamesACompiledPage()
+        {
+            var app = XDocument.Load(Path.Combine(ProgramFolder, "..", "..", "..", "src", "App.xaml"));
+            var page = Path.ChangeExtension(app.Root.Attribute("StartupUri").Value, ".baml").ToLowerInvariant();
+            using (var pages = new ResourceReader(typeof(Motion).Assembly.GetManifestResourceStream("Visualizator.g.resources")))
+                Assert.Contains(page, pages.Cast<DictionaryEntry>().Select(e => (string)e.Key));
         }
 
         [Fact]
