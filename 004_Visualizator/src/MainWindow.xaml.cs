@@ -656,7 +656,11 @@ namespace Visualizator
 			rootVisual.Transform = newCamera.Transform;
 			_rootTransformationController.CameraWithMetaData = _lightTransformationController.CameraWithMetaData = newCamera;
 			viewPort3D.Camera = newCamera.Camera;
+			// The list follows without raising LbCamerasSelectionChanged, which would switch again
+			// from the old camera and store the new camera's transform into it.
+			lbCameras.SelectionChanged -= LbCamerasSelectionChanged;
 			lbCameras.SelectedItem = newCamera;
+			lbCameras.SelectionChanged += LbCamerasSelectionChanged;
 		}
 
 		public Assembly MyResolveEventHandler(object sender, ResolveEventArgs args)

@@ -78,5 +78,13 @@ namespace Visualizator
         {
             return Color.FromArgb(color.A, color.R, color.G, color.B);
         }
+
+        /// <summary>
+        /// The colour as Color writes it, for history titles.
+        /// </summary>
+        public override string ToString()
+        {
+            return ((Color)this).ToString();
+        }
     }
 }

@@ -937,6 +937,9 @@ namespace Visualizator
         public Contracts.IModelTreeNode GetNodeByFullPath(string fullPath, Contracts.IModelTreeNode root = null)
         {
             var it = root ?? ModelTree;
+            // The root's own path, "/<root>", names the root itself.
+            if (it == ModelTree && fullPath == ModelTree.FullPath)
+                return it;
 
             if (fullPath[0] == '/')
                 fullPath = fullPath.Substring(1);
@@ -1215,7 +1218,10 @@ namespace Visualizator
         {
             var historyManager = HistoryManager.Instance;
             historyManager.Clear();
-            var historyItem = new SceneLoadedHistoryItem(new FileProbe(fileName));
+            var fileProbe = new FileProbe(fileName);
+            // The item needs only the probe's names: its handles are closed so the file can be saved over.
+            fileProbe.CloseHandles();
+            var historyItem = new SceneLoadedHistoryItem(fileProbe);
         	historyManager.ReadOnly = true;
             var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.Read);
             var r = LoadState(stream);

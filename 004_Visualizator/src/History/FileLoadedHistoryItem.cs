@@ -65,7 +65,7 @@ namespace Visualizator.History
             // The reload records into a throwaway transaction, so the replayed items are not
             // pushed onto the main history a second time.
             hm.StartTransaction(transaction);
-            Storage.Instance.LoadData(_fileProbe.Path, false, "unknown");
+            Storage.Instance.LoadData(_fileProbe.Path, true, "unknown");
             hm.StopTransaction();
             hm.ReadOnly = ro;
 

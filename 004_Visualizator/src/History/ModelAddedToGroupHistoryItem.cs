@@ -14,9 +14,14 @@ namespace Visualizator.History
         private readonly string _modelPath;
         private readonly string _modelTitle;
         private readonly string _parentPath;
+        /// <summary>
+        /// Undo takes the model out of Storage with its last holder; Redo puts this one back.
+        /// </summary>
+        private readonly IModel3DWithMetaData _model;
 
         public ModelAddedToGroupHistoryItem(IModel3DHolder model3DHolder)
         {
+            _model = model3DHolder.Model;
             _modelName = model3DHolder.Name;
             _modelTitle = model3DHolder.Title;
             _parentPath = model3DHolder.Parent.FullPath;
@@ -47,7 +52,9 @@ namespace Visualizator.History
             var storage = Storage.Instance;
             // The constructor is expected to attach the new holder to the parent, since the result
             // is not kept.
-            new Model3DHolder(storage.GetModelByName(_modelName), (IModelGroup)storage.GetNodeByFullPath(_parentPath)) { Title = _modelTitle };
+            var model = storage.GetModelByName(_modelName);
+            if (model == null) storage.Models.Add(model = _model);
+            new Model3DHolder(model, (IModelGroup)storage.GetNodeByFullPath(_parentPath)) { Title = _modelTitle };
         }
     }
 }

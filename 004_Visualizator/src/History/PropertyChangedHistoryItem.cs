@@ -1,4 +1,5 @@
 using System;
+using System.Windows.Media;
 using Contracts;
 
 namespace Visualizator.History
@@ -48,6 +49,9 @@ namespace Visualizator.History
 			// True only when the passed object is the same instance Storage returns for this name
 			// and kind.
 			ObjectFromStorage = GetObj() == objectWithMetaData;
+			// Colours are kept as SerializableColor, which a session can store; SetProperty turns them back.
+			if (oldValue is Color) oldValue = (SerializableColor)(Color)oldValue;
+			if (newValue is Color) newValue = (SerializableColor)(Color)newValue;
 
 			try
 			{

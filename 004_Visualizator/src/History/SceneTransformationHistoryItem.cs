@@ -79,7 +79,7 @@ namespace Visualizator.History
 
         /// <summary>
         /// Only zoom actions merge, and only with an item of the same action; the kept item keeps
-        /// its OldTransform and takes the later NewTransform, so several zoom steps undo in one
+        /// its OldTransform and takes the later NewTransform and NewScaleVector, so several zoom steps undo in one
         /// step.
         /// </summary>
         public override bool Merge(HistoryItem historyItem)
@@ -91,9 +91,8 @@ namespace Visualizator.History
                  Action != MouseAction.ZoomYScene && Action != MouseAction.ZoomZScene))
                 return false;
 
-            // NewScaleVector is not taken from the merged item, so redo restores this item's own
-            // scale vector.
             NewTransform = item.NewTransform;
+            NewScaleVector = item.NewScaleVector;
 
             return true;
         }
