@@ -686,7 +686,7 @@ namespace Visualizator
 			// coordinates, so the new light starts where the viewer is.
 			var cameraRotateVector = rootVisual.Transform.Clone().Value;
 			cameraRotateVector.Invert();
-			var position = cameraRotateVector.Transform(((PerspectiveCamera) viewPort3D.Camera).Position);
+			var position = cameraRotateVector.Transform(((ProjectionCamera) viewPort3D.Camera).Position);
 			// The position is truncated, not rounded, to two decimals and then negated. For
 			// example, 1.237 becomes -1.23.
 			position.X = -(int)(position.X * 100) / 100.0;
@@ -1117,8 +1117,8 @@ namespace Visualizator
 							}
 							if (uiControl != null)
 							{
+								// SetModelPropertyAccessor reads the group's value; showing it writes nothing back.
 								uiControl.SetModelPropertyAccessor(groupPropertyAccessor, property);
-								uiControl.Value = groupPropertyAccessor.GetProperty(property);
 								ShowControl(uiControl);
 							}
 						}

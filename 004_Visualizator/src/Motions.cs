@@ -178,47 +178,18 @@ namespace Visualizator
                     {
                         if (String.Compare(camera.Name, motion.targetObjectName, StringComparison.Ordinal) == 0)
                         {
-                            // The reflection set already writes the value; for X, Y and Z the
-                            // original is saved and the value set again. That saved original is
-                            // the value just written, not the one from before this call.
+                            // The original is saved from the target property before the first write,
+                            // so Restore puts back the value from before the motion.
+                            motion.Save(Convert.ToDouble(getProperty(camera, motion.targetProperty)));
                             setProperty(camera, motion.targetProperty, motion.GimmeValue(t));
-                            if (motion.targetProperty == "X")
-                            {
-                                motion.Save(camera.X);
-                                camera.X = motion.GimmeValue(t);
-                            }
-                            if (motion.targetProperty == "Y")
-                            {
-                                motion.Save(camera.Y);
-                                camera.Y = motion.GimmeValue(t);
-                            }
-                            if (motion.targetProperty == "Z")
-                            {
-                                motion.Save(camera.Z);
-                                camera.Z = motion.GimmeValue(t);
-                            }
                         }
                     }
                     foreach (Model3DWithMetaData model in Storage.Instance.Models)
                     {
                         if (String.Compare(model.Name, motion.targetObjectName, StringComparison.Ordinal) == 0)
                         {
+                            motion.Save(Convert.ToDouble(getProperty(model, motion.targetProperty)));
                             setProperty(model, motion.targetProperty, motion.GimmeValue(t));
-                            if (motion.targetProperty == "X")
-                            {
-                                motion.Save(model.X);
-                                model.X = motion.GimmeValue(t);
-                            }
-                            if (motion.targetProperty == "Y")
-                            {
-                                motion.Save(model.Y);
-                                model.Y = motion.GimmeValue(t);
-                            }
-                            if (motion.targetProperty == "Z")
-                            {
-                                motion.Save(model.Z);
-                                model.Z = motion.GimmeValue(t);
-                            }
                         }
                     }
                 }

@@ -985,6 +985,10 @@ namespace Visualizator
                 {
                     _cameraNameHash.Clear();
                 }
+                if (o == Timers)
+                {
+                    _timerNameHash.Clear();
+                }
             }
             // добавляем новые элементы в хэш
             if (e.Action == NotifyCollectionChangedAction.Add)
@@ -1005,6 +1009,12 @@ namespace Visualizator
                     if (item is CameraWithMetaData)
                     {
                         _cameraNameHash.Add(item.Name, (CameraWithMetaData)item);
+                    }
+
+                    // AddTimer does not check names: a script run again finds its latest timer.
+                    if (item is TimerWithMetaData)
+                    {
+                        _timerNameHash[item.Name] = (TimerWithMetaData)item;
                     }
                 }
             }
@@ -1030,6 +1040,11 @@ namespace Visualizator
                     {
                         item.PropertyChanged -= LightPropertyChanged;
                         _cameraNameHash.Remove(item.Name);
+                    }
+
+                    if (item is TimerWithMetaData)
+                    {
+                        _timerNameHash.Remove(item.Name);
                     }
                 }
             }

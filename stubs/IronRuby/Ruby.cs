@@ -60,6 +60,8 @@ namespace IronRuby
     internal class DeclarationsCode : ScriptCode
     {
         private static readonly HashSet<string> Openers = new HashSet<string> { "class", "module", "def", "if", "unless", "while", "until", "case", "begin", "for" };
+        /// <summary>Ruby's keywords that stand alone on a line: such a line is no call.</summary>
+        private static readonly HashSet<string> Keywords = new HashSet<string> { "begin", "end", "else", "ensure", "rescue", "retry", "redo", "break", "next", "return", "then", "do", "nil", "true", "false", "self", "yield", "super" };
         private static readonly Regex Word = new Regex(@"""(\\.|[^""])*""|'(\\.|[^'])*'|[A-Za-z_][A-Za-z0-9_]*[?!]?");
         private readonly RubyContext _context;
         private readonly string _code;
@@ -91,7 +93,7 @@ namespace IronRuby
                         Set(scope, words[1], new RubyMethod(words[1]));
                     else if ((first == "load" || first == "require") && words.Count > 1 && words[1].Length > 1 && "'\"".Contains(words[1][0]))
                         Load(scope, words[1].Substring(1, words[1].Length - 2));
-                    else if (words.Count == 1 && first == line)
+                    else if (words.Count == 1 && first == line && !Keywords.Contains(first))
                         result = Call(scope, first);
                 }
                 else if (depth == 1 && current != null && first == "def" && words.Count > 1)
