@@ -481,7 +481,6 @@ namespace Visualizator
 					TextReader reader = new StreamReader(ConfigXml);
 					XmlSerializer serializer = new XmlSerializer(typeof (Config));
 					MainWindow.Config = (Config) serializer.Deserialize(reader);
-					Config.onLanguageChanged += new Config.LanguageChanged(onLanguageChanged);
 					reader.Close();
 				}
 				catch (Exception e)
@@ -496,7 +495,8 @@ namespace Visualizator
 				Config = Config.DefaultConfig;
 				Config.SaveToFile(ConfigXml);
 			}
-			
+			// Whatever the branch, the welcome page and the hints follow a language change.
+			Config.onLanguageChanged += new Config.LanguageChanged(onLanguageChanged);
 		}
 	    private void onLanguageChanged(System.Globalization.CultureInfo cultureinfo)
 		{
@@ -1321,6 +1321,9 @@ namespace Visualizator
 				Config.LocaleString = "ru-RU";
 			if (mnLanguageEnglish == sender)
 				Config.LocaleString = "en-US";
+			// Checking one language unchecks the others.
+			foreach (var item in new[] { mnLanguageDefault, mnLanguageEnglish, mnLanguageRussian })
+				if (item != sender) item.IsChecked = false;
 		}
 
 		private void mnLanguage_Unchecked(object sender, RoutedEventArgs e)

@@ -1,5 +1,6 @@
 // Stand-in for WPFLocalizeExtension: the shared culture and the lookup of "Assembly:Dictionary:Key" in compiled resources.
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Resources;
@@ -33,7 +34,8 @@ namespace WPFLocalizeExtension.Extensions
         }
 
         /// <summary>
-        /// Looks the key up in the resources "Assembly.Resources.Dictionary" of the loaded assembly named Assembly.
+        /// Looks the key up in the resources "Assembly.Resources.Dictionary" of the loaded assembly named Assembly;
+        /// a key that they do not hold throws.
         /// </summary>
         public bool ResolveLocalizedValue(out string value)
         {
@@ -42,14 +44,10 @@ namespace WPFLocalizeExtension.Extensions
             if (parts.Length != 3) return false;
             var assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == parts[0]);
             if (assembly == null) return false;
-            try
-            {
-                value = new ResourceManager(parts[0] + ".Resources." + parts[1], assembly).GetString(parts[2], LocalizeDictionary.Instance.Culture);
-            }
-            catch (MissingManifestResourceException)
-            {
-            }
-            return value != null;
+            value = new ResourceManager(parts[0] + ".Resources." + parts[1], assembly).GetString(parts[2], LocalizeDictionary.Instance.Culture);
+            if (value == null)
+                throw new KeyNotFoundException(string.Format("No resource \"{0}\" in {1}.Resources.{2}", parts[2], parts[0], parts[1]));
+            return true;
         }
     }
 }

@@ -2,9 +2,11 @@ using System;
 using System.Collections;
 using System.ComponentModel.Composition;
 using System.IO;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Resources;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Contracts;
 using Xunit;
@@ -55,8 +57,14 @@ namespace Visualizator.Tests
             var strings = typeof(Motion).Assembly.GetType("Visualizator.Resources.Strings");
             var keys = strings.GetProperties(BindingFlags.Static | BindingFlags.NonPublic).Where(p => p.PropertyType == typeof(string)).ToList();
             Assert.Equal(148, keys.Count);
+            var russian = new ResourceManager("Visualizator.Resources.Strings", strings.Assembly).GetResourceSet(new CultureInfo("ru"), true, false);
             foreach (var key in keys)
-                Assert.False(string.IsNullOrEmpty((string)key.GetValue(null)), key.Name);
+            {
+                var english = (string)key.GetValue(null);
+                Assert.False(string.IsNullOrEmpty(english), key.Name);
+                Assert.False(string.IsNullOrEmpty(russian.GetString(key.Name)), key.Name);
+                Assert.Equal(Regex.Matches(english, @"\{\d+\}").Cast<Match>().Select(m => m.Value), Regex.Matches(russian.GetString(key.Name), @"\{\d+\}").Cast<Match>().Select(m => m.Value));
+            }
             var propertiesOf = (string)strings.GetProperty("PropertiesOf", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
             Assert.Equal("Properties of Axes", string.Format(propertiesOf, "Axes"));
         }
