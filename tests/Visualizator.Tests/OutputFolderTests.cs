@@ -57,13 +57,15 @@ namespace Visualizator.Tests
             var strings = typeof(Motion).Assembly.GetType("Visualizator.Resources.Strings");
             var keys = strings.GetProperties(BindingFlags.Static | BindingFlags.NonPublic).Where(p => p.PropertyType == typeof(string)).ToList();
             Assert.Equal(148, keys.Count);
-            var russian = new ResourceManager("Visualizator.Resources.Strings", strings.Assembly).GetResourceSet(new CultureInfo("ru"), true, false);
+            var russianSet = new ResourceManager("Visualizator.Resources.Strings", strings.Assembly).GetResourceSet(new CultureInfo("ru"), true, false);
+            Func<string, string[]> placeholders = text => Regex.Matches(text, @"\{\d+\}").Cast<Match>().Select(m => m.Value).ToArray();
             foreach (var key in keys)
             {
                 var english = (string)key.GetValue(null);
+                var russian = russianSet.GetString(key.Name);
                 Assert.False(string.IsNullOrEmpty(english), key.Name);
-                Assert.False(string.IsNullOrEmpty(russian.GetString(key.Name)), key.Name);
-                Assert.Equal(Regex.Matches(english, @"\{\d+\}").Cast<Match>().Select(m => m.Value), Regex.Matches(russian.GetString(key.Name), @"\{\d+\}").Cast<Match>().Select(m => m.Value));
+                Assert.False(string.IsNullOrEmpty(russian), key.Name);
+                Assert.Equal(placeholders(english), placeholders(russian));
             }
             var propertiesOf = (string)strings.GetProperty("PropertiesOf", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
             Assert.Equal("Properties of Axes", string.Format(propertiesOf, "Axes"));
