@@ -142,8 +142,9 @@ namespace Contracts
             Uri folderUri = new Uri(Environment.CurrentDirectory + "\\");
             Uri relativeUri = folderUri.MakeRelativeUri(pathUri);
             // MakeRelativeUri escapes characters and uses forward slashes. Unescaping and swapping
-            // the slashes gives a Windows-style relative path.
-            RelativePath = Uri.UnescapeDataString(relativeUri.ToString()).Replace("/", "\\").ToLower();
+            // the slashes gives a Windows-style relative path. A file on another drive has none:
+            // its absolute path stands instead.
+            RelativePath = relativeUri.IsAbsoluteUri ? Path : Uri.UnescapeDataString(relativeUri.ToString()).Replace("/", "\\").ToLower();
 
 
             GuiAllowed = true;

@@ -63,18 +63,17 @@ namespace Visualizator
                         moveVector = leftDirection;
                     }
                     break;
-                // Down moves along +UpDirection and Up moves along -UpDirection; swapping them
-                // reverses the vertical controls.
+                // Up moves along +UpDirection and Down along -UpDirection.
                 case MoveDirection.Down:
                     {
                         upDirection.Normalize();
-                        moveVector = upDirection;
+                        moveVector = -upDirection;
                     }
                     break;
                 case MoveDirection.Up:
                     {
                         upDirection.Normalize();
-                        moveVector = -upDirection;
+                        moveVector = upDirection;
                     }
                     break;
             }

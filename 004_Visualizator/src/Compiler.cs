@@ -64,9 +64,8 @@ namespace Visualizator
                 parameters.TreatWarningsAsErrors = false;
 
                 var results = provider.CompileAssemblyFromFile(parameters, sourceName);
-                // Warnings also land in Errors, so any warning makes this throw even though
-                // warnings are not treated as errors.
-                if (results.Errors.Count > 0)
+                // Warnings also land in Errors: only a real error makes this throw.
+                if (results.Errors.HasErrors)
                 {
                     string errors = string.Format("Errors building {0} into {1}\r\n", sourceName, results.PathToAssembly);
                     foreach (CompilerError error in results.Errors)

@@ -151,12 +151,12 @@ namespace Visualizator
 				if (x_width > this.Width) {
 					// Content wider than the window gets 10% extra, capped at 1024; e.g. 800
 					// becomes 880, 1100 becomes 1024.
-					x_width = (int) (x_width > 1024 ? 1024 : x_width * 1.1);
+					x_width = (int) Math.Min(1024, x_width * 1.1);
 					this.Width  = x_width;
 				}
 				if (x_height > this.Height) {
 					// Same for height with a 500 cap: 400 becomes 440.
-					x_height = (int) (x_height > 500 ? 500 : x_height * 1.1);
+					x_height = (int) Math.Min(500, x_height * 1.1);
 					this.Height = x_height;
 				}
 				Logger.Info("CustomWindow: browser_LoadCompleted got {0} and {1}", x_width, x_height);

@@ -67,7 +67,8 @@ namespace Visualizator
         {
             // The ".obj" suffix sets the export format, and it also makes the uploaded form field
             // name "obj".
-            var file3d = Path.GetTempFileName() + ".obj";
+            var tempFile = Path.GetTempFileName();
+            var file3d = tempFile + ".obj";
             Logger.Info("Exporting to temp file");
             var exporter = new HelixToolkit.ObjExporter(file3d);
             exporter.Export(scene);
@@ -97,9 +98,10 @@ namespace Visualizator
                 System.Diagnostics.Process.Start(url);
                 Logger.Info("Done");
             }
-            // The temporary export is deleted after the upload attempt, whether or not it
-            // succeeded.
+            // The temporary export, and the empty file whose name it took, are deleted after the
+            // upload attempt, whether or not it succeeded.
             File.Delete(file3d);
+            File.Delete(tempFile);
         }
 
         public static void SaveToFileDialog(FrameworkElement scene)
@@ -279,7 +281,7 @@ namespace Visualizator
                         requestStream.Write(buffer, 0, bytesRead);
                         done += bytesRead;
                         // Integer percent, e.g. 512 of 2048 bytes gives 25.
-                        Logger.Progress((done * 100) / total);
+                        Logger.Progress((int)((done * 100L) / total));
                     }
                     // The line break before the boundary belongs to it, not to the file's content.
                     byte[] partEndBytes = System.Text.Encoding.ASCII.GetBytes("\r\n--" + boundary + "\r\n");

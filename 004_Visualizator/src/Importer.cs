@@ -196,6 +196,7 @@ namespace Visualizator
                     selected_plugin = null;
                     result = true;//cancel
                     Logger.Eventry("load_data_fail", "comment", "user click cancel on choose filters dialog", "filename", fp.NameExt, "filesize", fp.FileSize.ToString());
+                    fp.CloseHandles();
                     return false;
                 }
             }
@@ -209,9 +210,17 @@ namespace Visualizator
 				// The load runs inside a history transaction so that everything the filter adds is
 				// grouped under one undo entry; the entry is added even when Load fails.
 				historyManager.StartTransaction(fileHistoryItem);
-                if (selected_plugin.Load(fp, s))
+				try
 				{
-					result = true; // УРА 
+					if (selected_plugin.Load(fp, s))
+					{
+						result = true; // УРА 
+					}
+				}
+				catch (Exception exc)
+				{
+					// A loader that throws on the file has failed to load it, as one that returns false.
+					Logger.Info("Loader failed: {0}", exc.Message);
 				}
 				historyManager.StopTransaction();
 				historyManager.Add(fileHistoryItem, false);
@@ -221,7 +230,7 @@ namespace Visualizator
 			}
 
             // Handles opened by FileProbe are released on every path that reaches this point; the
-            // cancel path has already returned before it.
+            // cancel path releases them before it returns.
             fp.CloseHandles();
 
 			if (!result)

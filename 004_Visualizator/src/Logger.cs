@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading;
 
 namespace Visualizator
@@ -17,6 +18,8 @@ namespace Visualizator
         static int line_count = 1;
 
         static string last_message = null;
+        // One thread at a time: the writer and the line count are shared.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void WriteFile(string m) {
             if (file == null)
             {
@@ -49,22 +52,26 @@ namespace Visualizator
                 m = m.Substring(0, 10 * 1024);
             }
 
-            if (m.IndexOf("##") >= 0)
+            // Messages come from background threads too: one at a time uses the stack.
+            lock (benchmark_starts)
             {
-                // Markers "##start" and "##done"/"##stop" pair up on a stack, so benchmarks may
-                // nest; each stop matches the most recent start.
-                if (m.IndexOf("##start") >= 0)
+                if (m.IndexOf("##") >= 0)
                 {
-                    benchmark_starts.Add(DateTime.Now);
-                }
-                else if (m.IndexOf("##done") >= 0 || m.IndexOf("##stop") >= 0)
-                {
-                    if (benchmark_starts.Count > 0)
+                    // Markers "##start" and "##done"/"##stop" pair up on a stack, so benchmarks may
+                    // nest; each stop matches the most recent start.
+                    if (m.IndexOf("##start") >= 0)
                     {
-                        DateTime finish = DateTime.Now;
-                        TimeSpan elapsed = finish - benchmark_starts.Last();
-                        benchmark_starts.RemoveAt(benchmark_starts.Count - 1);
-                        m = m + String.Format(" benchmark (hh:mm:ss.ms): {0}", elapsed);
+                        benchmark_starts.Add(DateTime.Now);
+                    }
+                    else if (m.IndexOf("##done") >= 0 || m.IndexOf("##stop") >= 0)
+                    {
+                        if (benchmark_starts.Count > 0)
+                        {
+                            DateTime finish = DateTime.Now;
+                            TimeSpan elapsed = finish - benchmark_starts.Last();
+                            benchmark_starts.RemoveAt(benchmark_starts.Count - 1);
+                            m = m + String.Format(" benchmark (hh:mm:ss.ms): {0}", elapsed);
+                        }
                     }
                 }
             }
@@ -151,6 +158,7 @@ namespace Visualizator
                 exeProcess = new Process();
                 exeProcess.StartInfo = StartInfo;
                 exeProcess.Start();
+                exeProcess.Dispose();
 
 
                 Info("Eventry: sent url {0} #noshow", url);

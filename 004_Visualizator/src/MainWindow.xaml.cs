@@ -478,10 +478,11 @@ namespace Visualizator
 			{
 				try
 				{
-					TextReader reader = new StreamReader(ConfigXml);
-					XmlSerializer serializer = new XmlSerializer(typeof (Config));
-					MainWindow.Config = (Config) serializer.Deserialize(reader);
-					reader.Close();
+					using (TextReader reader = new StreamReader(ConfigXml))
+					{
+						XmlSerializer serializer = new XmlSerializer(typeof (Config));
+						MainWindow.Config = (Config) serializer.Deserialize(reader);
+					}
 				}
 				catch (Exception e)
 				{
@@ -1539,9 +1540,8 @@ namespace Visualizator
 			{
 				return;
 			}
-			Stream fs = new FileStream(dlg.FileName, FileMode.Create, FileAccess.Write, FileShare.None);
-			TheHistoryManager.SaveSession(fs);
-			fs.Close();
+			using (Stream fs = new FileStream(dlg.FileName, FileMode.Create, FileAccess.Write, FileShare.None))
+				TheHistoryManager.SaveSession(fs);
 			Logger.Info("Session is successfully saved to file " + dlg.FileName);
 		}
 
@@ -1581,9 +1581,8 @@ namespace Visualizator
 			{
 				return;
 			}
-			Stream fs = new FileStream(dlg.FileName, FileMode.Create, FileAccess.Write, FileShare.None);
-			TheStorage.SaveState(fs);
-			fs.Close();
+			using (Stream fs = new FileStream(dlg.FileName, FileMode.Create, FileAccess.Write, FileShare.None))
+				TheStorage.SaveState(fs);
 			Logger.Info("State is successfully saved to file " + dlg.FileName);
 		}
 
@@ -1638,14 +1637,14 @@ namespace Visualizator
 		private void pluginFilesWatcherOnChanged(object source, FileSystemEventArgs e)
 		{
 			// This handler runs on the watcher thread. ActivateButton marshals to the UI thread
-			// itself.
+			// itself, and the script is run there too.
 			if (lastLoadDataFilePath != null)
 				ActivateButton("Reload...", () => this.LoadData(lastLoadDataFilePath, true, "reload_button"));
 
 			Logger.Info("I see plugin changed: {0} and so I reload it, and show 'Reload data' button on screen.", e.FullPath);
 			// Single quotes are escaped so the path stays inside the Ruby string literal.
 			var loadme = e.FullPath.Replace("'", "\\'");
-			ExecScriptString("load '" + loadme + "'");
+			this.Dispatcher.Invoke(new Action(() => ExecScriptString("load '" + loadme + "'")));
 		}
 
 		public void ActivateButton(string title, System.Action handler = null)
@@ -1698,10 +1697,10 @@ namespace Visualizator
 		RayMeshGeometry3DHitTestResult findmodel_hittestresult = null;
 		protected HitTestFilterBehavior FindModelByPointFilter(DependencyObject o)
 		{
-			// When a single model is requested, only its visual is tested. The Viewport3DVisual
+			// Every model visual is tested, or only the requested model's one. The Viewport3DVisual
 			// must continue so the test reaches its children. Every other visual is skipped
 			// itself, but its children are still visited.
-			if (findmodel_onlymodel != null && o is ModelVisual3D && findmodel_onlymodel.Model == (ModelVisual3D) o)
+			if (o is ModelVisual3D && (findmodel_onlymodel == null || findmodel_onlymodel.Model == (ModelVisual3D) o))
 				return HitTestFilterBehavior.Continue;
 			if (o is Viewport3DVisual)
 				return HitTestFilterBehavior.Continue;
@@ -1900,6 +1899,7 @@ namespace Visualizator
 				Logger.Info("#error Backtrace:");
 				for (int i = 0; i < eInfo.Backtrace.Count; i++)
 					Logger.Info("  " + eInfo.Backtrace[i]);
+				return false;
 			}
 			catch (Exception error)
 			{
@@ -2228,8 +2228,8 @@ namespace Visualizator
 				{
 					return;
 				}
-				desired_width = desired_width + (desired_width - actual_width);
-				desired_height = desired_height + (desired_height - actual_height);
+				desired_width = desired_width + (desw - actual_width);
+				desired_height = desired_height + (desh - actual_height);
 				Logger.Info("Adjusting window to {0} x {1}", desired_width, desired_height);
 			}
 		}

@@ -65,8 +65,9 @@ namespace Visualizator
         /// </summary>
         private void ApplyTransform()
         {
-            // Each call replaces Model.Transform with a fresh translation by pos.
-            Model.Transform = new TranslateTransform3D(pos);
+            // Each call replaces Model.Transform with the scale transform (kept for Unscalable)
+            // followed by a fresh translation by pos.
+            Model.Transform = new Transform3DGroup { Children = { ScaleTransform, new TranslateTransform3D(pos) } };
         }
         #endregion
 
@@ -185,6 +186,7 @@ namespace Visualizator
         {
             propertyAccessors.Remove(propertyName);
             propertyTypes.Remove(propertyName);
+            propertyControls.Remove(propertyName);
         }
 
         /// <summary>
@@ -1080,7 +1082,6 @@ namespace Visualizator
         public void AddPolyline(IEnumerable<Point3D> p, double thickness = 0.01, bool isClosed = false, int meridians = 8)
         {
             var e = p.GetEnumerator();
-            e.Reset();
             e.MoveNext();
             // last keeps the first point, so a closed polyline can join back to it. The sequence
             // must hold at least one point.
@@ -1509,7 +1510,8 @@ namespace Visualizator
                 {
                     this.Add(k, new EdgeInfo(t.key));
                 }
-                k.SetKey(t.inds[0], t.inds[2]);
+                // A key added to the dictionary stays as it is: each edge gets its own.
+                k = new EdgeKey(t.inds[0], t.inds[2]);
                 if (this.TryGetValue(k, out e))
                 {
                     e.AddTriangle(t.key);
@@ -1518,7 +1520,7 @@ namespace Visualizator
                 {
                     this.Add(k, new EdgeInfo(t.key));
                 }
-                k.SetKey(t.inds[1], t.inds[2]);
+                k = new EdgeKey(t.inds[1], t.inds[2]);
                 if (this.TryGetValue(k, out e))
                 {
                     e.AddTriangle(t.key);
@@ -1863,7 +1865,7 @@ namespace Visualizator
             {
                 // Subscription follows transitions. Going from zero to non-zero subscribes once
                 // and applies the current camera scale right away; going from non-zero to zero
-                // unsubscribes. Changes between non-zero vectors keep the single subscription.
+                // unsubscribes and returns to scale 1. Changes between non-zero vectors keep the single subscription.
                 if (_unscalable == new Vector3D() && value != new Vector3D()) // начало unscalable
                 {
                     Storage.Instance.SelectedCameraScaleChanged += ScaleChanged;
@@ -1877,6 +1879,7 @@ namespace Visualizator
                 if (_unscalable != new Vector3D() && value == new Vector3D()) // конец unscalable
                 {
                     Storage.Instance.SelectedCameraScaleChanged -= ScaleChanged;
+                    ScaleTransform.ScaleX = ScaleTransform.ScaleY = ScaleTransform.ScaleZ = 1;
                 }
                 _unscalable = value;
             }

@@ -47,10 +47,9 @@ namespace Visualizator
             motion.targetProperty = split[1];
             motion.beginValue = split[2];
             motion.endValue = split[3];
-            // Double.Parse uses the current culture while ToString writes invariant text, so on a
-            // comma-decimal culture these values may not read back as written.
-            motion.duration = split.Length > 4 ? Double.Parse(split[4]) : 5;
-            motion.delay = split.Length > 5 ? Double.Parse(split[5]) : 0;
+            // Numbers are read as ToString writes them, with a dot, whatever the current culture.
+            motion.duration = split.Length > 4 ? Double.Parse(split[4], CultureInfo.InvariantCulture) : 5;
+            motion.delay = split.Length > 5 ? Double.Parse(split[5], CultureInfo.InvariantCulture) : 0;
             motion._name = motion.ToString();
             return motion;
         }
@@ -72,10 +71,10 @@ namespace Visualizator
                 time = delay + duration;
             }
 
-            // Returns begin + end*(t-delay)/duration, so end acts as a total change rather than a
-            // final value. Example: begin 1, end 4, delay 2, duration 4, t 4 gives 1 + 4*2/4 = 3.
-            // A zero duration divides by zero.
-            return (Double.Parse(beginValue) + (Double.Parse(endValue) * (time - delay)) / (duration));
+            // Goes from begin at delay to end at delay + duration. Example: begin 1, end 4, delay 2,
+            // duration 4, t 4 gives 1 + (4-1)*2/4 = 2.5. A zero duration divides by zero.
+            double begin = Double.Parse(beginValue, CultureInfo.InvariantCulture);
+            return (begin + ((Double.Parse(endValue, CultureInfo.InvariantCulture) - begin) * (time - delay)) / (duration));
         }
 
         public void Save(double origin)
@@ -114,16 +113,17 @@ namespace Visualizator
         {
             if (!File.Exists(filepath)) return false;
             
-            StreamReader reader = File.OpenText(filepath);
-            while (!reader.EndOfStream)
+            using (StreamReader reader = File.OpenText(filepath))
             {
-                // Anything after '#' is a comment; blank lines are skipped.
-                string s = reader.ReadLine().Split('#')[0].Trim();
-                if (s.Length <= 0) { continue; }
-                var motion = Motion.Parse(s);
-                Add(motion);
+                while (!reader.EndOfStream)
+                {
+                    // Anything after '#' is a comment; blank lines are skipped.
+                    string s = reader.ReadLine().Split('#')[0].Trim();
+                    if (s.Length <= 0) { continue; }
+                    var motion = Motion.Parse(s);
+                    Add(motion);
+                }
             }
-            reader.Close();
             return true;
         }
 

@@ -18,7 +18,8 @@ namespace Visualizator
             // Taken before AddSphere, so the material goes only to whatever content was there at
             // construction; if it is not a GeometryModel3D, the material is ignored.
             var geo = _model3DWithMetaData.Model.Content as GeometryModel3D;
-            _model3DWithMetaData.AddSphere(center, 1.0, 24, 12);
+            // The unit sphere sits at the origin: the translation below moves it to the center.
+            _model3DWithMetaData.AddSphere(new Point3D(), 1.0, 24, 12);
             // Order matters: the model's own scale applies first, then the radius scale, then the
             // translation, so the offset is not multiplied by the radius.
             var transformations = new Transform3DGroup();
@@ -26,9 +27,8 @@ namespace Visualizator
             transformations.Children.Add(_radiusScaleTransform = new ScaleTransform3D());
             transformations.Children.Add(_translateTransform3D = new TranslateTransform3D());
             _model3DWithMetaData.Model.Transform = transformations;
-            // Only the field is set; the translate offsets stay at zero and the mesh is built
-            // around this center.
-            _center = center;
+            // Goes through the setter so the translation carries the sphere to this center.
+            Center = center;
             // Goes through the setter so the radius scale transform is set too; a radius of 2
             // gives scale 2 on every axis.
             Radius = radius;

@@ -28,8 +28,9 @@ namespace Visualizator
                 {
                     Add(item);
                 }
-                _suppressNotification = false;
             }
+            // Switched off even for a null list, which UpdateRange may pass after switching it on.
+            _suppressNotification = false;
             // With mainThread false no event is raised, so the caller must raise Reset later on
             // the UI thread.
             if (mainThread)
@@ -41,7 +42,7 @@ namespace Visualizator
         public void UpdateRange(IEnumerable<T> list, bool mainThread = true)
         {
             // Suppression is switched on before Clear so no event goes out for the emptied state;
-            // AddRange switches it off again.
+            // AddRange switches it off again, whatever the list.
             _suppressNotification = true;
             Clear();
             AddRange(list, mainThread);

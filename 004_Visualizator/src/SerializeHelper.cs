@@ -2,6 +2,9 @@ using System;
 using System.Windows.Media;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Collections.Generic;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace Visualizator
@@ -58,6 +61,34 @@ namespace Visualizator
                 stream.Position = 0;
                 return (T)formatter.Deserialize(stream);
             }
+        }
+    }
+
+    /// <summary>
+    /// Lets a session or state file name only the types the program writes there: its own and Contracts' types,
+    /// primitives, strings, the 3D values (points, vectors, matrices), and lists, arrays and nullables of these. A file from
+    /// elsewhere that names any other type is refused before that type is built.
+    /// </summary>
+    public sealed class SessionBinder : SerializationBinder
+    {
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            var type = Type.GetType(typeName + ", " + assemblyName, true);
+            if (!IsAllowed(type))
+                throw new SerializationException("A session or state file cannot hold " + type.FullName);
+            return type;
+        }
+
+        private static bool IsAllowed(Type type)
+        {
+            if (type.IsArray)
+                return IsAllowed(type.GetElementType());
+            if (type.IsGenericType)
+                return (type.GetGenericTypeDefinition() == typeof(List<>) || type.GetGenericTypeDefinition() == typeof(Nullable<>)) &&
+                       type.GetGenericArguments().All(IsAllowed);
+            return type.IsPrimitive || type == typeof(string) ||
+                   type.Assembly == typeof(SessionBinder).Assembly || type.Assembly == typeof(Contracts.Range).Assembly ||
+                   type.IsValueType && type.Namespace == "System.Windows.Media.Media3D";
         }
     }
 

@@ -1190,7 +1190,7 @@ namespace Visualizator
         {
             try
             {
-                BinaryFormatter bf = new BinaryFormatter();
+                BinaryFormatter bf = new BinaryFormatter { Binder = new SessionBinder() };
 
                 var data = (Storage)bf.Deserialize(stream);
                 Cameras.Clear();

@@ -69,13 +69,12 @@ namespace Visualizator
                         Convert.ToByte(myColor.Substring(1, 2), 16), Convert.ToByte(myColor.Substring(3, 2), 16), Convert.ToByte(myColor.Substring(5, 2), 16)));
                 }
                 else {
-                    // Each short-form digit is multiplied by 16, so "#F0D" gives F0, 00, D0, not
-                    // FF, 00, DD.
+                    // Each short-form digit is multiplied by 17, so "#F0D" gives FF, 00, DD.
                     if (myColor.Length == 4)
                     {
                         //return color in format #F0D
                         return new SolidColorBrush(Color.FromArgb(255,
-                            Convert.ToByte(Convert.ToByte(myColor.Substring(1, 1), 16) * 16 ), Convert.ToByte(Convert.ToByte(myColor.Substring(2, 1), 16) * 16), Convert.ToByte(Convert.ToByte(myColor.Substring(3, 1), 16) * 16)));
+                            Convert.ToByte(Convert.ToByte(myColor.Substring(1, 1), 16) * 17 ), Convert.ToByte(Convert.ToByte(myColor.Substring(2, 1), 16) * 17), Convert.ToByte(Convert.ToByte(myColor.Substring(3, 1), 16) * 17)));
                     }
                     else
                         return GetColorFromStr("#f00"); // bad color format

@@ -23,8 +23,9 @@ namespace Visualizator.History
 
         public override string Title
         {
-            // The direction name picks the UI string key, e.g. "camera" plus the direction's name.
-            get { return string.Format(Utils.GetUIString("historyCameraMoved"), Storage.Instance.GetCameraByName(_cameraName).Title, Utils.GetUIString("camera" + _direction)); }
+            // The direction name picks the UI string key, e.g. "camera" plus the direction's name. A
+            // camera removed since is named by its name.
+            get { return string.Format(Utils.GetUIString("historyCameraMoved"), Storage.Instance.GetCameraByName(_cameraName)?.Title ?? _cameraName, Utils.GetUIString("camera" + _direction)); }
         }
 
         public override void Undo()

@@ -34,9 +34,9 @@ namespace Visualizator.History
         {
             get
             {
-                // The camera is looked up by name on each call, so it must still exist in Storage.
+                // The camera is looked up by name on each call; one removed since is named by its name.
                 return string.Format(Utils.GetUIString("historyCameraRotated"), 
-                    Storage.Instance.GetCameraByName(_cameraName).Title,
+                    Storage.Instance.GetCameraByName(_cameraName)?.Title ?? _cameraName,
                     Utils.GetUIString("camera" + _direction)
                     );
             }

@@ -26,17 +26,21 @@ namespace Visualizator.History
 			set {
 				bool read = ReadOnly;
 				ReadOnly = true;
-				int active_count = _activeIndex;
-				for (int i = active_count; i > value; --i) {
-					Items[i].Undo();
+				try {
+					int active_count = _activeIndex;
+					for (int i = active_count; i > value; --i) {
+						Items[i].Undo();
+					}
+					for (int i = active_count + 1; i <= value; ++i) {
+						Items[i].Redo();
+					}
+					_activeIndex = value;
+					if (_activeIndex != active_count)
+						NotifyPropertyChanged("ActiveIndex");
 				}
-				for (int i = active_count + 1; i <= value; ++i) {
-					Items[i].Redo();
+				finally {
+					ReadOnly = read;
 				}
-				_activeIndex = value;
-				if (_activeIndex != active_count)
-					NotifyPropertyChanged("ActiveIndex");
-				ReadOnly = read;
 			}
 		}
 
@@ -161,7 +165,7 @@ namespace Visualizator.History
 		/// <returns>true on success</returns>
 		public bool LoadSession(Stream stream) {
 			try {
-				BinaryFormatter bf = new BinaryFormatter();
+				BinaryFormatter bf = new BinaryFormatter { Binder = new SessionBinder() };
 
 				HistoryManager tempInstance = (HistoryManager)bf.Deserialize(stream);
 				Clear();

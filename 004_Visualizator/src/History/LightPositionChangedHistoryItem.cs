@@ -19,9 +19,9 @@ namespace Visualizator.History
 
         public override string Title
         {
-            // The light is looked up by name each time, so the title shows its current Title and
-            // requires the light to still exist.
-            get { return string.Format(Utils.GetUIString("historyLightPositionChanged"), Storage.Instance.GetLightByName(_lightName).Title); }
+            // The light is looked up by name each time, so the title shows its current Title, or
+            // its name once it is removed.
+            get { return string.Format(Utils.GetUIString("historyLightPositionChanged"), Storage.Instance.GetLightByName(_lightName)?.Title ?? _lightName); }
         }
 
         public override void Undo()
@@ -60,7 +60,7 @@ namespace Visualizator.History
 
         public override string Title
         {
-            get { return string.Format(Utils.GetUIString("historyLightPositionChanged"), Storage.Instance.GetLightByName(_lightName).Title); }
+            get { return string.Format(Utils.GetUIString("historyLightPositionChanged"), Storage.Instance.GetLightByName(_lightName)?.Title ?? _lightName); }
         }
 
         public override void Undo()
