@@ -62,7 +62,7 @@ namespace Visualizator.Tests
             Assert.Equal(plain, proxy.FindDataFile(plain, missing));
             Assert.Equal("", proxy.FindDataFile(missing, missing));
         }
-    
+
         [Serializable]
         public class Foreign
         {
