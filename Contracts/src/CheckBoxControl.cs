@@ -32,12 +32,12 @@ namespace Contracts
             _checkBox = new CheckBox();
             // Both events go to one handler because the stored value is read from IsChecked, not
             // from which event fired.
-            _checkBox.Checked += onChecked;
-            _checkBox.Unchecked += onChecked;
+            _checkBox.Checked += OnCheckedChanged;
+            _checkBox.Unchecked += OnCheckedChanged;
             TitlePosition = TitlePositionEnum.InsideLeft;
         }
 
-        private void onChecked(object sender, RoutedEventArgs e)
+        private void OnCheckedChanged(object sender, RoutedEventArgs e)
         {
             Value = _checkBox.IsChecked;
         }

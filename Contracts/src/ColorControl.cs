@@ -30,11 +30,11 @@ namespace Contracts
         public ColorControl()
         {
             _colorPicker = new CustomColorPicker();
-            _colorPicker.SelectedColorChanged += colorChanged;
+            _colorPicker.SelectedColorChanged += OnColorChanged;
             TitlePosition = TitlePositionEnum.Top;
         }
 
-        void colorChanged(Color color)
+        void OnColorChanged(Color color)
         {
             Value = color;
         }
@@ -56,9 +56,9 @@ namespace Contracts
             {
                 // Detached while the colour is set, so loading the stored colour into the picker
                 // does not report it back as a user change.
-                _colorPicker.SelectedColorChanged -= colorChanged;
+                _colorPicker.SelectedColorChanged -= OnColorChanged;
                 _colorPicker.SelectedColor = (Color) Value;
-                _colorPicker.SelectedColorChanged += colorChanged;
+                _colorPicker.SelectedColorChanged += OnColorChanged;
             }
         }
     }

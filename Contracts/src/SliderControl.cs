@@ -30,12 +30,12 @@ namespace Contracts
         public SliderControl()
         {
             _slider = new Slider();
-            _slider.ValueChanged += valueChanged;
+            _slider.ValueChanged += OnValueChanged;
             TitlePosition = TitlePositionEnum.Left;
         }
 
 
-        private void valueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        private void OnValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
         {
             // Min and max are copied from the slider, so the stored Range always carries the
             // bounds the slider is showing.
@@ -61,13 +61,13 @@ namespace Contracts
 
             // Detached while bounds and value are set; otherwise each assignment would raise
             // ValueChanged and write a half-updated Range back into Value.
-            _slider.ValueChanged -= valueChanged;
+            _slider.ValueChanged -= OnValueChanged;
             _slider.Minimum = range.Min;
             _slider.Maximum = range.Max;
             // A Range with no value leaves the slider's current position in place.
             if (range.Value != null)
                 _slider.Value = range.Value.Value;
-            _slider.ValueChanged += valueChanged;
+            _slider.ValueChanged += OnValueChanged;
         }
     }
 }
