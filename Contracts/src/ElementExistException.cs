@@ -10,8 +10,6 @@ namespace Contracts
         /// <summary>
         /// Carries no message or data.
         /// </summary>
-        public ElementExistException() : base() { 
-        
-        }    
+        public ElementExistException() { }
     }
 }

@@ -11,7 +11,7 @@ namespace Contracts
         /// <summary>
         /// These redeclare the IList members.
         /// </summary>
-        void Add(IModelTreeNode item);
-        bool Remove(IModelTreeNode item);
+        new void Add(IModelTreeNode item);
+        new bool Remove(IModelTreeNode item);
     }
 }

@@ -51,14 +51,14 @@ namespace Contracts
             Range anotherRange = (Range)another;
 
             // Находим границы пересечения диапазонов
-            double Min2 = Min < anotherRange.Min ? anotherRange.Min : Min;
-            // The value survives only when both values are equal. Two nulls also count as equal.
-            double Max2 = Max > anotherRange.Max ? anotherRange.Max : Max;
+            double min = Min < anotherRange.Min ? anotherRange.Min : Min;
+            double max = Max > anotherRange.Max ? anotherRange.Max : Max;
             // Значение, если одинаковые, иначе null
+            // The value survives only when both values are equal. Two nulls also count as equal.
             double? value = Value==anotherRange.Value ? Value : null;
 
             // Если диапазоны пересекаются, пересечение не пустое, то записываем его, иначе null
-            if (Min2 <= Max2) return new Range(value, Min2, Max2);
+            if (min <= max) return new Range(value, min, max);
             // Disjoint ranges give no result. Ranges that touch at one point give a zero-width
             // range.
             return null;
