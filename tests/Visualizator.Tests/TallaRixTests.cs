@@ -16,7 +16,7 @@ namespace Visualizator.Tests
             Directory.CreateDirectory(dir);
             var path = Path.Combine(dir, "data.txt");
             File.WriteAllText(path, content);
-            var filter = (IFilter)Activator.CreateInstance(typeof(Weltero3Form).Assembly.GetType("TallaRix.Test1"), true);
+            var filter = (IFilter)Activator.CreateInstance(typeof(LoadSettingsForm).Assembly.GetType("TallaRix.TallaRixFilter"), true);
             var probe = new FileProbe(path) { GuiAllowed = guiAllowed };
             try
             {
@@ -41,7 +41,7 @@ namespace Visualizator.Tests
         [Fact]
         public void TheSettingsDialogReturnsWhatWasSetAndWhatTheUserChanged()
         {
-            using (var form = new Weltero3Form())
+            using (var form = new LoadSettingsForm())
             {
                 form.set_axises(new[] { "visc", "chest", "weight", "colour", "extra" });
                 Assert.Equal(new[] { 0, 1, 2, 3 }, form.get_axises_sel());
@@ -49,7 +49,7 @@ namespace Visualizator.Tests
                 form.set_maximums(new[] { 1.5, 2, 3 });
                 form.set_lines(100, new[] { 2, 100, 1 });
                 Assert.Equal(new[] { 4, 0, 1, -1 }, form.get_axises_sel());
-                Assert.Equal(new[] { 1.5, 2, 3 }, form.get_maxumums());
+                Assert.Equal(new[] { 1.5, 2, 3 }, form.get_maximums());
                 Assert.Equal(new[] { 2, 100, 1 }, form.get_lines());
 
                 ((ComboBox)form.Controls.Find("axis3", true).Single()).SelectedIndex = 3;
@@ -57,7 +57,7 @@ namespace Visualizator.Tests
                 form.Controls.Find("maximum2", true).Single().Text = "not a number";
                 ((NumericUpDown)form.Controls.Find("line2", true).Single()).Value = 10;
                 Assert.Equal(new[] { 4, 0, 1, 2 }, form.get_axises_sel());
-                Assert.Equal(new[] { 1.5, 0.25, 3 }, form.get_maxumums());
+                Assert.Equal(new[] { 1.5, 0.25, 3 }, form.get_maximums());
                 Assert.Equal(new[] { 2, 100, 10 }, form.get_lines());
             }
         }

@@ -10,7 +10,7 @@ namespace CubeFilter
     /// each axis, and the first line, last line and stride to read. What set_* gives is shown; get_* returns what the
     /// user left.
     /// </summary>
-    public class Weltero3Form : Form
+    public class LoadSettingsForm : Form
     {
         private static readonly string[] AxisTitles = { "X axis", "Y axis", "Z axis", "Colour" };
         private static readonly string[] LineTitles = { "First line", "Last line", "Every n-th line" };
@@ -20,7 +20,7 @@ namespace CubeFilter
         private readonly Label _lineCount = new Label { AutoSize = true };
         private double[] _maximumValues = { double.PositiveInfinity, double.PositiveInfinity, double.PositiveInfinity };
 
-        public Weltero3Form()
+        public LoadSettingsForm()
         {
             Text = "Load settings";
             AutoSize = true;
@@ -98,7 +98,7 @@ namespace CubeFilter
         /// <summary>
         /// A field that is not a number keeps the value set last.
         /// </summary>
-        public double[] get_maxumums()
+        public double[] get_maximums()
         {
             return _maximums.Select((box, i) =>
             {

@@ -22,10 +22,9 @@ using MessageBox = System.Windows.Forms.MessageBox;
 namespace TallaRix
 {	
     [Export(typeof(IFilter))]
-    class Test1 :IFilter
+    class TallaRixFilter :IFilter
     {
         private IStorage _storage;
-        private FileProbe last_file = null;
 
         public void Start(IStorage s)
         {
@@ -54,91 +53,91 @@ namespace TallaRix
         {
             _storage = s;
             // окно показа выбора параметров
-            var r	   = new Weltero3Form();
+            var settingsForm = new LoadSettingsForm();
             var reader = p.f;
             
             // проталкиваем в окно заголовки пользовательских координат
             string firstLine = reader.ReadLine();
-            string[] oss = new Regex(@"\s+").Split(firstLine.TrimStart()); // ось ;вязкость; скель;...через пробелы
-            r.set_axises(oss);
+            string[] axisNames = new Regex(@"\s+").Split(firstLine.TrimStart()); // ось ;вязкость; скель;...через пробелы
+            settingsForm.set_axises(axisNames);
 
             // проталкиваем коэфициенты фильтрации
-            object o = _storage.GetRawData(p.Path + "maximums");
-            if (o != null)
-                r.set_maximums((double[])o);
+            object storedMaximums = _storage.GetRawData(p.Path + "maximums");
+            if (storedMaximums != null)
+                settingsForm.set_maximums((double[])storedMaximums);
 
             // проталкиваем индексы выбранных осей
-            object oaxsel = _storage.GetRawData(p.Path + "axissel");
-            if (oaxsel != null)
-                r.set_axises_sel((int[])oaxsel);
+            object storedAxisSelection = _storage.GetRawData(p.Path + "axissel");
+            if (storedAxisSelection != null)
+                settingsForm.set_axises_sel((int[])storedAxisSelection);
             
             // берем оттуда кол-во строк
-            object oo = _storage.GetRawData(p.Path + "~>linecount");
+            object lineCount = _storage.GetRawData(p.Path + "~>linecount");
             // Counting lines means a full pass over the file, so the result is cached in storage
             // under this path key and the pass runs only on the first load.
-            if (oo == null)
+            if (lineCount == null)
             {
                 var counter = System.IO.File.OpenText(p.Path);
                 _storage.SetState("Fetching number of lines");
-                var a = 0; 
+                var count = 0; 
                 while (!counter.EndOfStream)
                 {
-                    counter.ReadLine(); a++;
+                    counter.ReadLine(); count++;
                 }
                 counter.Close();
-                oo = a;
+                lineCount = count;
             }
             else
             {
-                _storage.SetState(String.Format("SUCCESS prefetching lines: {0}",(int)oo));
+                _storage.SetState(String.Format("SUCCESS prefetching lines: {0}",(int)lineCount));
             }
 
             // берем предельные значения дл язагрузки
-            int[] tt2 = (int[])_storage.GetRawData(p.Path + "~>linelimits2");
+            int[] storedLineLimits = (int[])_storage.GetRawData(p.Path + "~>linelimits2");
             // The fields are header line 2, the last line, and a stride of 1.
-            if (tt2 == null)
-                tt2 = new int[] { 2,(int)oo,1};
+            if (storedLineLimits == null)
+                storedLineLimits = new int[] { 2,(int)lineCount,1};
 
-            r.set_lines((int)oo ,tt2);
+            settingsForm.set_lines((int)lineCount ,storedLineLimits);
 
             // показываем окно
-            var dlgr = r.ShowDialog();
-            if (dlgr != System.Windows.Forms.DialogResult.OK)
+            var dialogResult = settingsForm.ShowDialog();
+            if (dialogResult != System.Windows.Forms.DialogResult.OK)
             {
                 return false;
             }
 
-            var m = _storage.GetModelByName(p.NameExt);
+            var oldModel = _storage.GetModelByName(p.NameExt);
 
-            // Reloading reuses the existing model: it is cleared and refilled, and because m is
+            // Reloading reuses the existing model: it is cleared and refilled, and because oldModel is
             // not null the button and handlers below are not attached a second time.
-            if (m != null)
+            if (oldModel != null)
             {
-                m.Reset(true,false);
+                oldModel.Reset(true,false);
                 
             }
 
-            IModel3DWithMetaData mm;
-            if (m != null)
-                mm = m;
+            IModel3DWithMetaData model;
+            if (oldModel != null)
+                model = oldModel;
             else
-                mm = _storage.AddModel(p.NameExt, null, true, null, AddModeIfExists.Replace);
+                model = _storage.AddModel(p.NameExt, null, true, null, AddModeIfExists.Replace);
             
-            if (mm == null)
+            if (model == null)
                 return false;
 
-            mm.SetProperty("filepath", p.Path);
+            model.SetProperty("filepath", p.Path);
 
-            int[] axises = r.get_axises_sel();
-            int[] maxvals = r.get_lines();
-            double[] maximums = r.get_maxumums();
+            int[] axises = settingsForm.get_axises_sel();
+            int[] lineLimits = settingsForm.get_lines();
+            double[] maximums = settingsForm.get_maximums();
 
             // The settings are saved before the data is read, so they are what the dialog shows on
             // the next load or reload of the same path.
             _storage.AddRawData(p.Path + "maximums", maximums);
 
-            _storage.AddRawData(p.Path + "~>linelimits2", maxvals);
-            _storage.AddRawData(p.Path + "~>linecount", (int)oo);
+            _storage.AddRawData(p.Path + "~>linelimits2", lineLimits);
+            _storage.AddRawData(p.Path + "~>linecount", (int)lineCount);
             _storage.AddRawData(p.Path + "axissel", axises);
             
             int line = 1;
@@ -152,31 +151,31 @@ namespace TallaRix
                 // The hit values are set before each row is read, so every added pyramid carries
                 // its own line number and the reader position at the start of that row, and
                 // HitTested can later seek straight back to it.
-                mm.HitValue = line;
-                mm.HitValue2 = reader.GetPosition();
-                var l = reader.ReadLine();
+                model.HitValue = line;
+                model.HitValue2 = reader.GetPosition();
+                var row = reader.ReadLine();
 
                 // Line numbering counts the header as line 1, so the first data row is line 2; the
                 // default limits { 2, linecount, 1 } therefore cover every data row with no
                 // skipping.
-                if (line >= maxvals[0])
+                if (line >= lineLimits[0])
                 {
-                    if (line > maxvals[1])
+                    if (line > lineLimits[1])
                         break;
 
-                    // maxvals[2] is a stride: only every n-th row read is plotted, so 1 keeps
+                    // lineLimits[2] is a stride: only every n-th row read is plotted, so 1 keeps
                     // every row and 10 keeps one in ten. idx counts rows from the first one read,
-                    // not from maxvals[0]; a stride of zero would throw here.
-                    if (idx % maxvals[2] == 0)
+                    // not from lineLimits[0]; a stride of zero would throw here.
+                    if (idx % lineLimits[2] == 0)
                     {
-                        var lls = new Regex(@"\s+").Split(l.TrimStart());
+                        var fields = new Regex(@"\s+").Split(row.TrimStart());
                         // Rows with fewer than three fields are skipped, but an axis index beyond
                         // the field count or a non-numeric field will still throw on the lines
                         // below.
-                        if (lls.Length < 3) continue;
-                        double Visc = double.Parse(lls[axises[0]], CultureInfo.InvariantCulture);
-                        double Chest = double.Parse(lls[axises[1]], CultureInfo.InvariantCulture);
-                        double Weight = double.Parse(lls[axises[2]], CultureInfo.InvariantCulture);
+                        if (fields.Length < 3) continue;
+                        double Visc = double.Parse(fields[axises[0]], CultureInfo.InvariantCulture);
+                        double Chest = double.Parse(fields[axises[1]], CultureInfo.InvariantCulture);
+                        double Weight = double.Parse(fields[axises[2]], CultureInfo.InvariantCulture);
                         // A point is kept only when the magnitude of each axis value is within the
                         // matching maximum, so a maximum of 5 keeps values from -5 to 5.
                         if (Math.Abs(Visc) > maximums[0])
@@ -186,36 +185,36 @@ namespace TallaRix
                         if (Math.Abs(Weight) > maximums[2])
                             continue;
 
-                        double sz = 0.05;
+                        double size = 0.05;
 
                         // A negative colour index means no colour column; ColorValue then keeps
                         // whatever it was last set to.
                         if(axises[3]>=0)
-                            mm.ColorValue = double.Parse(lls[axises[3]], CultureInfo.InvariantCulture);
+                            model.ColorValue = double.Parse(fields[axises[3]], CultureInfo.InvariantCulture);
 
-                        mm.AddPyramid(new Point3D(Visc, Chest, Weight), sz, sz);
+                        model.AddPyramid(new Point3D(Visc, Chest, Weight), size, size);
                     }
                 }
             }
             reader.Close();
 
-            if (m == null)
+            if (oldModel == null)
             {
-                var reloadbutt = new Button();
-                reloadbutt.Content = "Перезагрузить с новыми параметрами";
-                reloadbutt.Tag = mm;
-                reloadbutt.Click += reload_Click;
-                mm.AddUIElement(reloadbutt, "",true);
+                var reloadButton = new Button();
+                reloadButton.Content = "Перезагрузить с новыми параметрами";
+                reloadButton.Tag = model;
+                reloadButton.Click += reload_Click;
+                model.AddUIElement(reloadButton, "",true);
 
-                mm.HitTested += HitTested;
-                mm.PropertyChanged += PropertyChanged;
+                model.HitTested += HitTested;
+                model.PropertyChanged += PropertyChanged;
             }
 
             _storage.SetState("Finalizing");
-            mm.Refresh();
+            model.Refresh();
             // This reports the last line number reached, not the number of pyramids added.
             _storage.SetState(String.Format("Data loaded, {0} points.",line));
-            _storage.MakeSelectedModel(mm.Name);
+            _storage.MakeSelectedModel(model.Name);
             return true;
         }
 
@@ -232,15 +231,15 @@ namespace TallaRix
         {
             var m = sender as IModel3DWithMetaData;
             var path = (string)m.GetProperty("filepath");
-            var l = m.HitValue;
+            var lineNumber = m.HitValue;
             var fpos = m.HitValue2;
-            var reader = new FileProbe(path);
-            reader.f.SetPosition(fpos);
-            var line = reader.f.ReadLine();
+            var probe = new FileProbe(path);
+            probe.f.SetPosition(fpos);
+            var line = probe.f.ReadLine();
 
-            reader.CloseHandles();
+            probe.CloseHandles();
 
-            m.GetStorage().SetState(String.Format("Файл {0} строка {1} : {2}", reader.NameExt, l, line));
+            m.GetStorage().SetState(String.Format("Файл {0} строка {1} : {2}", probe.NameExt, lineNumber, line));
         }
 
         private void PropertyChanged(object sender, PropertyChangedEventArgs e)
