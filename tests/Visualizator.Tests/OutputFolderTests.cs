@@ -25,7 +25,7 @@ namespace Visualizator.Tests
                 // CodeBase, not Location: the runner may run a shadow copy.
                 var testFolder = new DirectoryInfo(Path.GetDirectoryName(new Uri(typeof(OutputFolderTests).Assembly.CodeBase).LocalPath));
                 var root = testFolder.Parent.Parent.Parent.Parent.Parent.FullName;
-                return Path.Combine(root, "004_Visualizator", "bin", testFolder.Parent.Name, testFolder.Name);
+                return Path.Combine(root, "Visualizator", "bin", testFolder.Parent.Name, testFolder.Name);
             }
         }
 
