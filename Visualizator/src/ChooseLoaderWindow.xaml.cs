@@ -99,7 +99,7 @@ namespace Visualizator
             StopTimer();
         }
 
-        private void Window_MouseDown_1(object sender, MouseButtonEventArgs e)
+        private void Window_MouseDown(object sender, MouseButtonEventArgs e)
         {
             StopTimer();
         }

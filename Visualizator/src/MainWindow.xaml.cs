@@ -102,14 +102,7 @@ namespace Visualizator
 			}
 
 			Logger.Info("Loading plugins... ##start");
-				Logger.Info("q0... ##start");
-				Storage s = TheStorage;
-				Importer i = Importer.Instance;
-				Logger.Info("q0... ##done");
-
-				Logger.Info("q1... ##start");
-				i.DoImport();
-				Logger.Info("q1... ##done");
+			TheImporter.DoImport();
 			Logger.Info("Loading plugins... ##done");
 
 			lbCameras.ItemsSource = TheStorage.Cameras;
@@ -234,8 +227,6 @@ namespace Visualizator
 		long last_elapsed = 0;
 		public void OnMotionTimerEvent(object sender, EventArgs e)
 		{
-			long elapsedMilliseconds = stopWatchMotion.ElapsedMilliseconds;
-
 			last_elapsed = stopWatchMotion.ElapsedMilliseconds;
 
 			// Each tick adds a fixed 1/30 s, whatever the real elapsed time was.
@@ -282,23 +273,22 @@ namespace Visualizator
 			{
 				try
 				{
-					var res = Storage.Instance.GetModelByName(paletteAssociatedModelName);
-					var bef = res as Model3DWithMetaData;
-					bef.ShowTemporaryTextureValue(0, false);
-					bef.Refresh(false);
+					var previousModel = Storage.Instance.GetModelByName(paletteAssociatedModelName) as Model3DWithMetaData;
+					previousModel.ShowTemporaryTextureValue(0, false);
+					previousModel.Refresh(false);
 				}
 				catch
 				{
 				}
 			}
-			var modf = model as Model3DWithMetaData;
-			if (modf.TexturingMode)	
+			var modelWithMetaData = model as Model3DWithMetaData;
+			if (modelWithMetaData.TexturingMode)	
 			{
-				paletteAssociatedModelName = modf.Name;
+				paletteAssociatedModelName = modelWithMetaData.Name;
 				paletteCanvas.Visibility = Visibility.Visible;
 				// The brush is cloned because it is rebuilt for the vertical legend below, and the
 				// model's own texture brush must stay untouched.
-				LinearGradientBrush frontBrush = (LinearGradientBrush) modf._texMaterial.Brush.Clone();
+				LinearGradientBrush frontBrush = (LinearGradientBrush) modelWithMetaData._texMaterial.Brush.Clone();
 				// The model's texture brush carries its value range in the X of its start and end
 				// points, and these are read before the points are overwritten.
 				paletteMin = frontBrush.StartPoint.X;
@@ -337,8 +327,7 @@ namespace Visualizator
 			e.Handled = true;
 			try
 			{
-				var res = Storage.Instance.GetModelByName(paletteAssociatedModelName);
-				var befut = res as Model3DWithMetaData;
+				var paletteModel = Storage.Instance.GetModelByName(paletteAssociatedModelName) as Model3DWithMetaData;
 				var y = e.GetPosition(paletteRectangle).Y;
 				var value = (paletteMin - paletteMax)*(y/paletteRectangle.Height) + paletteMax;
 				Logger.Info("Palette click. Value = {0}", value);
@@ -350,17 +339,17 @@ namespace Visualizator
 				// This is the normalised position of the click, from 0 at the bottom to 1 at the
 				// top. y = 50 of 200 gives 0.75, the same fraction of the brush range as the value
 				// logged above.
-				var xxx = 1 - y/paletteRectangle.Height;
+				var fraction = 1 - y/paletteRectangle.Height;
 				
-				befut.ShowTemporaryTextureValue(xxx, false);
+				paletteModel.ShowTemporaryTextureValue(fraction, false);
 
 				// The stop offset uses the same fraction as the value sent to the model, so the
 				// legend marker and the model highlight agree.
 				mousePaletteSel = new GradientStop(Colors.Transparent, 1 - y/paletteRectangle.Height);
 				frontBrush.GradientStops.Add(mousePaletteSel);
 
-				befut.ShowTemporaryTextureValue(xxx, true);
-				befut.Refresh(true);
+				paletteModel.ShowTemporaryTextureValue(fraction, true);
+				paletteModel.Refresh(true);
 			}
 			catch
 			{
@@ -377,24 +366,24 @@ namespace Visualizator
 		}
 		void openBrowserPage(WebBrowser browser, string htmlfile)
 		{
-			var scss_fileurl = WebbyDir + htmlfile;
+			var fileUrl = WebbyDir + htmlfile;
 
 			try
 			{
 			    browser.ObjectForScripting = new EngineProxyForCOM();
-				if (System.IO.File.Exists(scss_fileurl))
+				if (System.IO.File.Exists(fileUrl))
 				{
-					browser.Navigate(new Uri(scss_fileurl));
+					browser.Navigate(new Uri(fileUrl));
 				}
 				else
 				{
-					browser.NavigateToString(string.Format("<HTML><i>Page not found :-|</i>{0}", scss_fileurl));
+					browser.NavigateToString(string.Format("<HTML><i>Page not found :-|</i>{0}", fileUrl));
 					MakeMainViewVisible();
 				}
 			}
 			catch
 			{
-				browser.NavigateToString(string.Format("<HTML><H2><B>Cannot open page :-|</B><P></P></H2>{0}", scss_fileurl));
+				browser.NavigateToString(string.Format("<HTML><H2><B>Cannot open page :-|</B><P></P></H2>{0}", fileUrl));
 				MakeMainViewVisible();
 			}
 		}
@@ -733,7 +722,7 @@ namespace Visualizator
 			TheStorage.RemoveLight((ILightWithMetaData)lbLights.SelectedItem);
 		}
 
-		private void MenuItem_Click_1(object sender, RoutedEventArgs e)
+		private void OpenMenuItem_Click(object sender, RoutedEventArgs e)
 		{
 			open_cmd_source_hint = "_menu_mouse_click";
 		}
@@ -750,10 +739,10 @@ namespace Visualizator
 		{
 			if (Dispatcher.Thread != Thread.CurrentThread)
 			{
-				bool lockHack2 = false;
+				bool loaded = false;
 				// Invoke is synchronous, so the captured result is set before it is returned.
-				this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => { lockHack2 = TheStorage.LoadData(filename, GuiAllowed, source_type); }));
-				return lockHack2;
+				this.Dispatcher.Invoke(DispatcherPriority.Normal, new Action(() => { loaded = TheStorage.LoadData(filename, GuiAllowed, source_type); }));
+				return loaded;
 			}
 			return TheStorage.LoadData(filename, GuiAllowed, source_type);
 		}
@@ -797,21 +786,20 @@ namespace Visualizator
 
 			// The path is escaped for a single-quoted JS literal. Backslashes are doubled and
 			// quotes are replaced with HTML entities.
-			string fullpath2 = fullFilePath.Replace(@"\", @"\\")
+			string escapedFullPath = fullFilePath.Replace(@"\", @"\\")
 				.Replace(@"'", "&lsquo;")
 				.Replace("\"", "&quot;");
-			string fullpath3 = Uri.UnescapeDataString(relativeFolder.ToString())
+			string escapedRelativePath = Uri.UnescapeDataString(relativeFolder.ToString())
 				.Replace(@"/", @"\\")
 				.Replace(@"'", "&lsquo;")
 				.Replace("\"", "&quot;");
 
-			string fullpath = fullFilePath;
 			// id includes the current time and differs on every load. pathid depends only on the
 			// relative path, so each file keeps one shot file.
-			string id = Storage.GetMd5Hash(fullpath + DateTime.Now.ToString());
-			string pathid = Storage.GetMd5Hash(fullpath3);
+			string id = Storage.GetMd5Hash(fullFilePath + DateTime.Now.ToString());
+			string pathid = Storage.GetMd5Hash(escapedRelativePath);
 			string time = DateTime.Now.ToString("HH:mm:ss dd-MM-yyyy");
-			string add = string.Format("{{ 'path':'{0}', 'time':'{1}', 'id':'{2}', 'pathid':'{3}', 'relative_path':'{4}' }}", fullpath2, time, id, pathid, fullpath3);
+			string add = string.Format("{{ 'path':'{0}', 'time':'{1}', 'id':'{2}', 'pathid':'{3}', 'relative_path':'{4}' }}", escapedFullPath, time, id, pathid, escapedRelativePath);
 
 			try
 			{
@@ -819,7 +807,7 @@ namespace Visualizator
 				writer.WriteLine("his.push(" + add + ");");
 				writer.Close();
 			}
-			catch (Exception _)
+			catch (Exception)
 			{
 			}
 
@@ -833,7 +821,7 @@ namespace Visualizator
 				welcomeBrowser.InvokeScript("addhisitem", new object[] {add});
 				tmrAutoShot.Start();
 			}
-			catch (Exception _)
+			catch (Exception)
 			{
 			}
 
@@ -849,7 +837,7 @@ namespace Visualizator
 			{
 				Exporter.SaveToFile(this.viewPortContainer, autoshotfilename);
 			}
-			catch (Exception _)
+			catch (Exception)
 			{
 			}
 		}
@@ -1008,7 +996,7 @@ namespace Visualizator
 			var title = "";
 			// History is made read-only while controls are built, because setting their values
 			// would otherwise be recorded as edits. The previous flag is restored at the end.
-			bool lockHack = TheHistoryManager.ReadOnly;
+			bool wasReadOnly = TheHistoryManager.ReadOnly;
 			TheHistoryManager.ReadOnly = true;
 			spControls.Children.Clear();
 			var holder = e.NewValue as IModel3DHolder;
@@ -1071,27 +1059,27 @@ namespace Visualizator
 						IModel3DWithMetaData model = models[0];
 						// The palette follows the first textured model in the group, or the first
 						// model if none is textured.
-						foreach (IModel3DWithMetaData mm in models)
+						foreach (IModel3DWithMetaData candidate in models)
 						{
-							if (((Model3DWithMetaData) mm).TexturingMode)
+							if (((Model3DWithMetaData) candidate).TexturingMode)
 							{
-								model = mm;
+								model = candidate;
 								break;
 							}
 						}
 						AdjustPaletteDisplay(model);
 						// Only properties shared by every model in the group get a control.
 						var properties = new HashSet<string>(models[0].GetProperties());
-						foreach (IModel3DWithMetaData modell in models)
+						foreach (IModel3DWithMetaData groupModel in models)
 						{
-							properties.IntersectWith(modell.GetProperties());
+							properties.IntersectWith(groupModel.GetProperties());
 						}
 
 						// A property is dropped if its type differs between any two models.
 						var propertyTypes = new Dictionary<string, Type>();
 						foreach (string property in properties)
 						{
-							foreach (Type type in models.Select(model2 => model2.GetPropertyType(property)))
+							foreach (Type type in models.Select(groupModel => groupModel.GetPropertyType(property)))
 							{
 								if (!propertyTypes.ContainsKey(property))
 								{
@@ -1110,9 +1098,9 @@ namespace Visualizator
 							UIControl uiControl = null;
 							// The first model that offers a control for the property supplies it,
 							// and the control then edits the whole group through the accessor.
-							foreach (var model2 in models)
+							foreach (var groupModel in models)
 							{
-								uiControl = model2.GetControl(property);
+								uiControl = groupModel.GetControl(property);
 								if (uiControl != null)
 									break;
 							}
@@ -1131,7 +1119,7 @@ namespace Visualizator
 				}
 			}
 			modelControlsPane.Title = string.Format(Utils.GetUIString("PropertiesOf"), title);
-			TheHistoryManager.ReadOnly = lockHack;
+			TheHistoryManager.ReadOnly = wasReadOnly;
 		}
 
 		private void ShowControl(UIControl uiControl)
@@ -1430,7 +1418,7 @@ namespace Visualizator
 			}
 		}
 
-		private void MenuItem_Click(object sender, RoutedEventArgs e)
+		private void SupportMenuItem_Click(object sender, RoutedEventArgs e)
 		{
 			System.Diagnostics.Process.Start("http://www.viewer-support.example/tehpodderzhka");
 		}
@@ -1490,7 +1478,7 @@ namespace Visualizator
 			TheHistoryManager.Clear();
 		}
 
-		private void ResetToInit_Click_2(object sender, RoutedEventArgs e)
+		private void ResetToInit_Click(object sender, RoutedEventArgs e)
 		{
 			TheHistoryManager.Clear();
 			TheStorage.ResetAndInit();
@@ -1526,10 +1514,10 @@ namespace Visualizator
 
 		private void statusBar_MouseDoubleClick(object sender, MouseButtonEventArgs e)
 		{
-			string argums = "\""+ProgramExeDirectory + "\\output.log\"";
-			string baretail_filename = ProgramExeDirectory + "\\baretail.exe";
-			Logger.Info("Invoking: {0} {1}", baretail_filename, argums);
-			System.Diagnostics.Process.Start(baretail_filename, argums);
+			string arguments = "\""+ProgramExeDirectory + "\\output.log\"";
+			string baretailPath = ProgramExeDirectory + "\\baretail.exe";
+			Logger.Info("Invoking: {0} {1}", baretailPath, arguments);
+			System.Diagnostics.Process.Start(baretailPath, arguments);
 		}
 
 		private void SaveSession_Executed(object sender, ExecutedRoutedEventArgs e)
@@ -1688,7 +1676,7 @@ namespace Visualizator
 				button_onclick();
 		}
 
-		private void button1_Click(object sender, RoutedEventArgs e)
+		private void buttonCloseReload_Click(object sender, RoutedEventArgs e)
 		{
 			stackPanelReload.Visibility = Visibility.Hidden;
 		}
@@ -1774,18 +1762,18 @@ namespace Visualizator
 			if (GetHitTestResult(new Point(x, y), out visualHitRelativeToCamera, out visual))
 			{
 				// that's short: knowing ModelVisual3D gives us a link to Model3DWithMetaData
-				IModel3DWithMetaData xmodel = ModelFromHitResult(visualHitRelativeToCamera);
-				if (xmodel != null && visualHitRelativeToCamera is RayMeshGeometry3DHitTestResult r)
+				IModel3DWithMetaData hitModel = ModelFromHitResult(visualHitRelativeToCamera);
+				if (hitModel != null && visualHitRelativeToCamera is RayMeshGeometry3DHitTestResult r)
 				{	
-					var m = xmodel as Model3DWithMetaData;
+					var m = hitModel as Model3DWithMetaData;
 					var m1 = m.Mesh.Positions[r.VertexIndex1];
 					var m2 = m.Mesh.Positions[r.VertexIndex2];
 					var m3 = m.Mesh.Positions[r.VertexIndex3];
 					Logger.Info("Indices are: {0} {1} {2}", r.VertexIndex1, r.VertexIndex2, r.VertexIndex3);
 					hit = new Hit(m1,m2,m3);
 					Logger.Info("Position of first vertice is: {0} {1} {2}", m1.X, m1.Y, m1.Z);
-					(xmodel as Model3DWithMetaData).FireHitTested(r.VertexIndex1, r.VertexIndex2, r.VertexIndex3);
-					SelectModelInTreeByName(xmodel.Name);
+					m.FireHitTested(r.VertexIndex1, r.VertexIndex2, r.VertexIndex3);
+					SelectModelInTreeByName(hitModel.Name);
 					
 				}
 			}
@@ -1992,11 +1980,9 @@ namespace Visualizator
 			tmrInitStage2.Stop();
 			Logger.Info("Init stage 2... ##start");
 			StartScriptingRuntime();
-			Logger.Info("q2... ##start");
-			Storage s = TheStorage;
-			Importer i = Importer.Instance;
-			i.StartAll(s);
-			Logger.Info("q2... ##done");
+			Logger.Info("Starting plugins... ##start");
+			TheImporter.StartAll(TheStorage);
+			Logger.Info("Starting plugins... ##done");
 
 			try
 			{
@@ -2012,11 +1998,11 @@ namespace Visualizator
 					int loaded = 0;
 					for (int n = 0; n < MainWindow.CommandLineArgs.Length; n++)
 					{
-						var s_ = MainWindow.CommandLineArgs[n];
-						Logger.Info("Processing arg {0}", s_);
+						var arg = MainWindow.CommandLineArgs[n];
+						Logger.Info("Processing arg {0}", arg);
 						// Data passed on the command line is loaded without GUI prompts, and only
 						// successful loads are counted.
-						if (LoadData(s_, false, "command_line"))
+						if (LoadData(arg, false, "command_line"))
 							loaded++;
 					}
 					if (loaded > 0)
@@ -2030,7 +2016,7 @@ namespace Visualizator
 			Logger.Eventry("start", "value", ProgramRunningTime().TotalSeconds.ToString());
 		}
 
-		private void button2_Click(object sender, RoutedEventArgs e)
+		private void buttonCloseInfo_Click(object sender, RoutedEventArgs e)
 		{
 			stackPanelInfo.Visibility = Visibility.Hidden;
 		}
@@ -2212,8 +2198,8 @@ namespace Visualizator
 				desired_height = 720;
 						}
 
-			int desw = desired_width;
-			int desh = desired_height;
+			int targetWidth = desired_width;
+			int targetHeight = desired_height;
 
 			// iterative optimizer to catch desired window size
 			for (int i = 0; i <= 10; i++)
@@ -2224,12 +2210,12 @@ namespace Visualizator
 				var actual_width = (int) viewPort3D.ActualWidth;
 				var actual_height = (int) viewPort3D.ActualHeight;
 				Logger.Info("Actual size = {0} x {1}", actual_width, actual_height);
-				if (actual_width == desw && actual_height == desh)
+				if (actual_width == targetWidth && actual_height == targetHeight)
 				{
 					return;
 				}
-				desired_width = desired_width + (desw - actual_width);
-				desired_height = desired_height + (desh - actual_height);
+				desired_width = desired_width + (targetWidth - actual_width);
+				desired_height = desired_height + (targetHeight - actual_height);
 				Logger.Info("Adjusting window to {0} x {1}", desired_width, desired_height);
 			}
 		}
