@@ -12,7 +12,7 @@ namespace Visualizator
     public partial class CustomWindow : Window
     {
         #region Event handler dispatch
-        private EventHandler bw;
+        private EventHandler _ready;
         #endregion
 
         public CustomWindow()
@@ -109,33 +109,33 @@ namespace Visualizator
 
         /// <summary>
         /// Lock-free add and remove: each loop retries until CompareExchange confirms no other
-        /// thread changed bw between the read and the write.
+        /// thread changed _ready between the read and the write.
         /// </summary>
         public event EventHandler Ready
         {
           add
           {
             // Explicit implementation of thread-safe member accessor
-            EventHandler originalValue = this.bw;
+            EventHandler originalValue = this._ready;
             EventHandler comparand;
             do
             {
               comparand = originalValue;
               EventHandler updatedValue = comparand + value;
-              originalValue = System.Threading.Interlocked.CompareExchange(ref bw, updatedValue, comparand);
+              originalValue = System.Threading.Interlocked.CompareExchange(ref _ready, updatedValue, comparand);
             }
             while (originalValue != comparand);
           }
           remove
           {
             // Explicit implementation of thread-safe member accessor
-            EventHandler originalValue = this.bw;
+            EventHandler originalValue = this._ready;
             EventHandler comparand;
             do
             {
               comparand = originalValue;
               EventHandler updatedValue = comparand - value;
-              originalValue = System.Threading.Interlocked.CompareExchange(ref bw, updatedValue, comparand);
+              originalValue = System.Threading.Interlocked.CompareExchange(ref _ready, updatedValue, comparand);
             }
             while (originalValue != comparand);
           }
@@ -165,8 +165,8 @@ namespace Visualizator
 			}
 			
 			// Ready is raised only after sizing, whether or not the sizing worked.
-			if(this.bw!=null)
-				this.bw.Invoke(sender, e);
+			if(this._ready!=null)
+				this._ready.Invoke(sender, e);
 		}
 		
     }

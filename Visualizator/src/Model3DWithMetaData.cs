@@ -579,8 +579,6 @@ namespace Visualizator
         private bool absoluteTexturingMode;
 
         private GradientStop mousePaletteSel;
-        private GradientStop mousePaletteSel2;
-        private GradientStop mousePaletteSel3;
 
         Vector3D pos = new Vector3D(0, 0, 0);
         Range opacityRange = new Range(1, 0, 1);
@@ -589,7 +587,7 @@ namespace Visualizator
         SortedDictionary<TriangleKey, TriangleInfo> _trs;
         EdgeDictionary _edges;
         bool _hasUntrusted;
-        static TrKeyComparer keyComparer = new TrKeyComparer();
+        static TriangleKeyComparer keyComparer = new TriangleKeyComparer();
         static TriangleComparer trComparer = new TriangleComparer();
         static EdgeComparer edgeComparer = new EdgeComparer();
 
@@ -735,7 +733,7 @@ namespace Visualizator
         {
         }
 
-        private void _AddTrinagleFull(int v1, int v2, int v3, bool isTrusted, bool isSeparate)
+        private void AddTriangleFull(int v1, int v2, int v3, bool isTrusted, bool isSeparate)
         {
             NeedRefresh = true;
             TriangleInfo z = new TriangleInfo(v1, v2, v3);
@@ -780,7 +778,7 @@ namespace Visualizator
             int Aind = AddNode(A);
             int Bind = AddNode(B);
             int Cind = AddNode(C);
-            _AddTrinagleFull(Aind, Bind, Cind, true, true);
+            AddTriangleFull(Aind, Bind, Cind, true, true);
         }
 
         public void AddTriangleSeparate(double xA, double yA, double zA, double xB, double yB, double zB, double xC, double yC, double zC)
@@ -788,7 +786,7 @@ namespace Visualizator
             int Aind = AddNode(xA, yA, zA);
             int Bind = AddNode(xB, yB, zB);
             int Cind = AddNode(xC, yC, zC);
-            _AddTrinagleFull(Aind, Bind, Cind, true, true);
+            AddTriangleFull(Aind, Bind, Cind, true, true);
         }
 
         /// <summary>
@@ -796,12 +794,12 @@ namespace Visualizator
         /// </summary>
         public void AddTriangle(int v1, int v2, int v3)
         {
-            _AddTrinagleFull(v1, v2, v3, false, false);
+            AddTriangleFull(v1, v2, v3, false, false);
         }
 
         public void AddTriangleTrusted(int v1, int v2, int v3)
         {
-            _AddTrinagleFull(v1, v2, v3, true, false);
+            AddTriangleFull(v1, v2, v3, true, false);
         }
 
         private void FinalizeConstruction()
@@ -1291,7 +1289,7 @@ namespace Visualizator
             { }
 
         }
-        class TrKeyComparer : IComparer<TriangleKey>
+        class TriangleKeyComparer : IComparer<TriangleKey>
         {
             /// <summary>
             /// Vertex indices are non-negative, so these int differences cannot overflow. Keys
@@ -1742,9 +1740,9 @@ namespace Visualizator
                 }
             }
 
-            if (bf != null)
+            if (_hitTested != null)
             {
-                bf(this, new PropertyChangedEventArgs("lala"));
+                _hitTested(this, new PropertyChangedEventArgs("lala"));
             }
         }
         public event PropertyChangedEventHandler HitTested
@@ -1752,32 +1750,32 @@ namespace Visualizator
             add
             {
                 PropertyChangedEventHandler oldEvent, currentHandler, newHandler;
-                oldEvent = bf;
+                oldEvent = _hitTested;
                 // Lock-free subscribe: the handler is combined onto the current delegate and
-                // swapped in with CompareExchange. If another thread changed bf meanwhile, the
+                // swapped in with CompareExchange. If another thread changed _hitTested meanwhile, the
                 // loop retries with the value it found.
                 do
                 {
                     currentHandler = oldEvent;
                     newHandler = (PropertyChangedEventHandler)Delegate.Combine(currentHandler, value);
-                    oldEvent = System.Threading.Interlocked.CompareExchange(ref bf, newHandler, currentHandler);
+                    oldEvent = System.Threading.Interlocked.CompareExchange(ref _hitTested, newHandler, currentHandler);
                 } while (oldEvent != currentHandler);
             }
             remove
             {
                 PropertyChangedEventHandler oldEvent, currentHandler, newHandler;
-                oldEvent = bf;
+                oldEvent = _hitTested;
                 do
                 {
                     // Same retry loop as add, using Delegate.Remove.
                     currentHandler = oldEvent;
                     newHandler = (PropertyChangedEventHandler)Delegate.Remove(currentHandler, value);
-                    oldEvent = System.Threading.Interlocked.CompareExchange(ref bf, newHandler, currentHandler);
+                    oldEvent = System.Threading.Interlocked.CompareExchange(ref _hitTested, newHandler, currentHandler);
                 } while (oldEvent != currentHandler);
             }
         }
 
-        private PropertyChangedEventHandler bf;
+        private PropertyChangedEventHandler _hitTested;
         #endregion
 
         public bool Outline

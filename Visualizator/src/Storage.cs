@@ -127,8 +127,6 @@ namespace Visualizator
         /// </summary>
         private int _dsSelectedCamera;
 
-        private List<IModel3DWithMetaData> _dsModels;
-
         private void ScaleChanged(Vector3D scale)
         {
             var handler = SelectedCameraScaleChanged;

@@ -144,8 +144,8 @@ namespace Visualizator
             EventSurface.MouseMove += MouseMoveHandler;
             EventSurface.MouseDown += MouseDownHandler;
             EventSurface.MouseUp += MouseUpHandler;
-            EventSurface.MouseLeave += MouseLeaveHadler;
-            EventSurface.MouseWheel += MouseWheelHadler;
+            EventSurface.MouseLeave += MouseLeaveHandler;
+            EventSurface.MouseWheel += MouseWheelHandler;
         }
 
         public void UnsubscribeEvents()
@@ -153,11 +153,11 @@ namespace Visualizator
             EventSurface.MouseMove -= MouseMoveHandler;
             EventSurface.MouseDown -= MouseDownHandler;
             EventSurface.MouseUp -= MouseUpHandler;
-            EventSurface.MouseLeave -= MouseLeaveHadler;
-            EventSurface.MouseWheel -= MouseWheelHadler;
+            EventSurface.MouseLeave -= MouseLeaveHandler;
+            EventSurface.MouseWheel -= MouseWheelHandler;
         }
 
-        private void MouseWheelHadler(object sender, MouseWheelEventArgs e)
+        private void MouseWheelHandler(object sender, MouseWheelEventArgs e)
         {
             if (!CameraWithMetaData.ZoomEnabled)
                 return;
@@ -197,7 +197,7 @@ namespace Visualizator
         /// Leaving the surface ends the drag, so a button released outside does not leave a drag
         /// running.
         /// </summary>
-        private void MouseLeaveHadler(object sender, MouseEventArgs e)
+        private void MouseLeaveHandler(object sender, MouseEventArgs e)
         {
             _action = MouseAction.None;
             if (OnEndTransformation != null)
