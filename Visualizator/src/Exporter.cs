@@ -63,7 +63,7 @@ namespace Visualizator
             }
         }
 
-        public static void SaveTo3DInet(Viewport3D scene, FrameworkElement scene2)
+        public static void SaveTo3DInet(Viewport3D scene, FrameworkElement sceneContainer)
         {
             // The ".obj" suffix sets the export format, and it also makes the uploaded form field
             // name "obj".
@@ -75,10 +75,10 @@ namespace Visualizator
             exporter.Close();
 
             Logger.Info("Generating preview");
-            var height = (int)(scene2.ActualHeight);
-            var width = (int)(scene2.ActualWidth);
+            var height = (int)(sceneContainer.ActualHeight);
+            var width = (int)(sceneContainer.ActualWidth);
             var dpi = 72;
-            var bmp = VisualUtility.CreateBitmapFromVisual(width, height, dpi, scene2);
+            var bmp = VisualUtility.CreateBitmapFromVisual(width, height, dpi, sceneContainer);
             BitmapEncoder encoder = new JpegBitmapEncoder();
             encoder.Frames.Add(BitmapFrame.Create(bmp));
             var stream = new MemoryStream();

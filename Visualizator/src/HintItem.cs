@@ -99,10 +99,10 @@ namespace Visualizator
                     .Select(h => new HintItem(h.key.ToString(), config.Mouse[h.key].ToString(), h.active))
                     .ToList();
 
-                List<KeyBinding> keys2 = new List<KeyBinding>(config.Keyboard);
-                keys2.Sort(new KeyboardEventComparator());
+                List<KeyBinding> sortedKeys = new List<KeyBinding>(config.Keyboard);
+                sortedKeys.Sort(new KeyboardEventComparator());
 
-                items.AddRange(keys2
+                items.AddRange(sortedKeys
                             .Select(key => new
                             {
                                 key,

@@ -63,10 +63,10 @@ namespace Visualizator
 
 		protected LightWithMetaData(SerializationInfo info, StreamingContext context) : base(info, context)
 		{
-			var rgb = info.GetInt32("lbc");
+			var argb = info.GetInt32("lbc");
 			// Unpacks A, R, G, B from the high to the low byte, matching the packing in
 			// GetObjectData.
-			BaseColor = Color.FromArgb((byte)(rgb >> 24), (byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
+			BaseColor = Color.FromArgb((byte)(argb >> 24), (byte)(argb >> 16), (byte)(argb >> 8), (byte)argb);
 			var lightType = info.GetString("lt");
 			if (lightType == "d")
 			{
@@ -92,11 +92,11 @@ namespace Visualizator
 
 			info.AddValue("ltr", Light.Transform.Value);
 			info.AddValue("lbr", _brightness);
-			var pac = BaseColor;
+			var baseColor = BaseColor;
 			// Packs A, R, G, B into one int, alpha in the top byte. With A 255, R 1, G 2, B 3 this
 			// gives 0xFF010203.
-			var rbg = ((((pac.A << 8) + pac.R) << 8) + pac.G << 8) + pac.B;
-			info.AddValue("lbc",rbg);
+			var packedColor = ((((baseColor.A << 8) + baseColor.R) << 8) + baseColor.G << 8) + baseColor.B;
+			info.AddValue("lbc",packedColor);
 			if (Light is DirectionalLight)
 			{
 				info.AddValue("lt", "d");

@@ -516,13 +516,13 @@ namespace Visualizator
 			lbAppState.Refresh();
 			// Text before "##title" becomes the window caption and the info banner. "Abc##title"
 			// gives "SharpEye Abc", and an empty prefix hides the banner.
-			var ti = message.IndexOf("##title");
-			if (ti >= 0)
+			var titleEnd = message.IndexOf("##title");
+			if (titleEnd >= 0)
 			{
-				string tk = message.Substring(0, ti);
-				stackPanelInfo.Visibility = tk.Length > 0 ? Visibility.Visible : Visibility.Hidden;
-				labelInfo.Content = tk;
-				this.Title = "SharpEye " + tk;
+				string titleText = message.Substring(0, titleEnd);
+				stackPanelInfo.Visibility = titleText.Length > 0 ? Visibility.Visible : Visibility.Hidden;
+				labelInfo.Content = titleText;
+				this.Title = "SharpEye " + titleText;
 			}
 			// While a GUI script runs, every status message is echoed to the scripting page.
 			if (executingGuiScript)

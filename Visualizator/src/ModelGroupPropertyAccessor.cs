@@ -23,15 +23,15 @@ namespace Visualizator
             var models = Storage.Instance.GetAllModels(_modelGroup);
             // A null value changes nothing and records nothing.
             if (value == null) return;
-            var hm = Visualizator.History.HistoryManager.Instance;
-            var prew = GetProperty(propertyName);
-            hm.Add(new Visualizator.History.PropertyChangedHistoryItem(this, propertyName, prew, value), true);
-            var old_readonly = hm.ReadOnly;
-            hm.ReadOnly = true;
+            var historyManager = Visualizator.History.HistoryManager.Instance;
+            var oldValue = GetProperty(propertyName);
+            historyManager.Add(new Visualizator.History.PropertyChangedHistoryItem(this, propertyName, oldValue, value), true);
+            var old_readonly = historyManager.ReadOnly;
+            historyManager.ReadOnly = true;
             foreach (var model in models) model.SetProperty(propertyName, value);
             // The previous ReadOnly state is restored, so calls nested inside another read-only
             // section leave it read-only.
-            hm.ReadOnly = old_readonly;
+            historyManager.ReadOnly = old_readonly;
         }
 
         /// <summary>

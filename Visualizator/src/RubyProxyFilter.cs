@@ -50,24 +50,24 @@ namespace Visualizator
             {
                 // A new script instance is created for each load so no state carries over between
                 // files.
-                dynamic mr = MainWindow.ruby_engine.Operations.CreateInstance(ruby_loader_class);
-                mr.load(p);
+                dynamic rubyLoader = MainWindow.ruby_engine.Operations.CreateInstance(ruby_loader_class);
+                rubyLoader.load(p);
             }
             catch (Exception e)
             {
                 var svc = MainWindow.ruby_engine.GetService<ExceptionOperations>();
-                string eo = svc.FormatException(e);
+                string message = svc.FormatException(e);
                 try
                 {
                     // Cuts the script trace at the first line break after the entry for this
                     // class; if that entry is missing, IndexOf gives -1, Remove throws and the
                     // full text is logged.
-                    eo = eo.Remove(eo.IndexOf('\n', eo.IndexOf("RubyProxyFilter")));
+                    message = message.Remove(message.IndexOf('\n', message.IndexOf("RubyProxyFilter")));
                 }
                 catch
                 {
                 }
-                Logger.Info("Catched EXCEPTION IN SCRIPT: {0}", eo);
+                Logger.Info("Catched EXCEPTION IN SCRIPT: {0}", message);
             }
             // Returns true even when the script threw.
             return true;

@@ -51,7 +51,7 @@ namespace Visualizator.History
         {
             base.Redo();
 
-            var hm = HistoryManager.Instance;
+            var historyManager = HistoryManager.Instance;
 
             // This code relies on:
             // - Assumption, that loading process is deterministic, so is able to generate tha same 
@@ -60,14 +60,14 @@ namespace Visualizator.History
             var transaction = new FileLoadedHistoryItem(null);
             // History is made writable for the reload and the previous ReadOnly value is put back
             // afterwards, so this replay does not change the caller's mode.
-            bool ro = hm.ReadOnly;
-            hm.ReadOnly = false;
+            bool wasReadOnly = historyManager.ReadOnly;
+            historyManager.ReadOnly = false;
             // The reload records into a throwaway transaction, so the replayed items are not
             // pushed onto the main history a second time.
-            hm.StartTransaction(transaction);
+            historyManager.StartTransaction(transaction);
             Storage.Instance.LoadData(_fileProbe.Path, true, "unknown");
-            hm.StopTransaction();
-            hm.ReadOnly = ro;
+            historyManager.StopTransaction();
+            historyManager.ReadOnly = wasReadOnly;
 
             // A deterministic reload yields exactly one nested FileLoadedHistoryItem; any other
             // count means the replay did not match the first load.
