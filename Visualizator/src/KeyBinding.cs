@@ -39,9 +39,9 @@ namespace Visualizator
             set {
             	try
                 {
-                    var temp = (KeyGesture) (new KeyGestureConverter()).ConvertFrom(value);
-                    Key = temp.Key;
-                    Modifiers = temp.Modifiers;
+                    var gesture = (KeyGesture) (new KeyGestureConverter()).ConvertFrom(value);
+                    Key = gesture.Key;
+                    Modifiers = gesture.Modifiers;
                 } catch(System.Exception)
                 {
                 	//do not ignore invalid keys!

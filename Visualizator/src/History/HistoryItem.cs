@@ -14,9 +14,9 @@ namespace Visualizator.History
 		public virtual string Title {
 			get { return _title; }
 			protected set {
-				string temp = _title;
+				string oldTitle = _title;
 				_title = value;
-				if (_title != temp)
+				if (_title != oldTitle)
 					NotifyPropertyChanged(TitleProperty);
 			}
 		}
@@ -25,9 +25,9 @@ namespace Visualizator.History
 		public bool Active {
 			get { return _active; }
 			set {
-				bool temp = _active;
+				bool wasActive = _active;
 				_active = value;
-				if (_active != temp)
+				if (_active != wasActive)
 					NotifyPropertyChanged("Active");
 			}
 		}
