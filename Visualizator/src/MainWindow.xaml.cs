@@ -1009,8 +1009,8 @@ namespace Visualizator
 				{
 					var uiControl = model.GetControl(property);
 					if (uiControl == null) continue;
-					uiControl.SetModelPropertyAccessor(model as IModelPropertyAccessor, property);
-					uiControl.Value = (model as IModelPropertyAccessor).GetProperty(property);
+					uiControl.SetModelPropertyAccessor(model, property);
+					uiControl.Value = model.GetProperty(property);
 					(model as IObjectWithMetaData).PropertyChanged += new PropertyChangedHandler(uiControl, property).PropertyChanged;
 					ShowControl(uiControl);
 				}
@@ -1257,7 +1257,7 @@ namespace Visualizator
 			if (selected is IModel3DHolder)
 			{
 				var model = (selected as IModel3DHolder).Model;
-				(model as IModelPropertyAccessor).SetProperty("Outline", !model.Outline);
+				model.SetProperty("Outline", !model.Outline);
 				model.GetControl("Outline").RefreshControl();
 			}
 		}
