@@ -97,7 +97,7 @@ namespace Visualizator
         /// Matched against filter.ToString() to preselect the previous choice in the loader dialog;
         /// shared by all loads for the life of the process.
         /// </summary>
-        public static string last_choosen_filted_name = "";
+        public static string last_chosen_filter_name = "";
 
 		/// <summary>
 		/// Returns true only when a filter's Load reported success. A missing file, no filter
@@ -166,21 +166,21 @@ namespace Visualizator
                 ChooseLoaderWindow chooseLoaderWindow = new ChooseLoaderWindow();
                 chooseLoaderWindow.Owner = MainWindow.TheEngine;
 
-                int last_choosen_index = 0;
+                int last_chosen_index = 0;
                 foreach (KeyValuePair<IFilter, double> keyValuePair in list.ToArray())
                 {
                     string descr = string.Format("{0} {1}", keyValuePair.Value, keyValuePair.Key.ToString());
-                    if (keyValuePair.Key.ToString() == last_choosen_filted_name)
+                    if (keyValuePair.Key.ToString() == last_chosen_filter_name)
                     {
                         descr += " *****";
                         // The index is taken before the Add, so it equals the row this entry is
                         // about to occupy.
-                        last_choosen_index = chooseLoaderWindow.listFilters.Items.Count;
+                        last_chosen_index = chooseLoaderWindow.listFilters.Items.Count;
                     }
                     chooseLoaderWindow.listFilters.Items.Add(descr);
                 }
 
-                chooseLoaderWindow.listFilters.SelectedIndex = last_choosen_index;
+                chooseLoaderWindow.listFilters.SelectedIndex = last_chosen_index;
                 chooseLoaderWindow.listFilters.Focus();
 
                 bool? dialogResult = chooseLoaderWindow.ShowDialog();
@@ -189,7 +189,7 @@ namespace Visualizator
                     // Dialog rows were added in list order, so the selected row index maps
                     // straight back into the sorted list.
                     selected_plugin = list.ToArray()[chooseLoaderWindow.listFilters.SelectedIndex].Key;
-                    last_choosen_filted_name = selected_plugin.ToString();
+                    last_chosen_filter_name = selected_plugin.ToString();
                 }
                 else
                 {
